@@ -1,0 +1,6 @@
+namespace LorsaBex.Hub
+{
+    public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace LorsaBex.Hub
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.Resource
+    {
+        public Resource()
+        {
+        }
+    }
+}
