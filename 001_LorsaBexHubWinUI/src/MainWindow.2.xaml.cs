@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
             // The conversion is shown with at most one decimal, so 12.34 becomes "12.3". Without a
             // conversion, the tile falls back to the period text and the muted colour.
             var conv = totals.ConversionPct is { } c ? "конверсия " + c.ToString("0.#", CultureInfo.InvariantCulture) + "%" : sub;
-            tiles.Add(BuildKpiTile("\uE716", "HubAccentSky", "Посетители", totals.Visitors.ToString(CultureInfo.InvariantCulture), conv,
+            tiles.Add(BuildKpiTile("\uE716", "HubAccentSky", "Посетители", totals.Visitors?.ToString(CultureInfo.InvariantCulture) ?? "—", conv,
                 totals.ConversionPct is null ? "HubMutedTextBrush" : "HubSuccessBrush"));
         }
         else
@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         return grid;
     }
 
-    private FrameworkElement BuildDetailStoreChips(IReadOnlyList<HubAnalyticsStoreDto> stores, Guid selectedId)
+    private FrameworkElement BuildDetailStoreChips(IReadOnlyList<AnalyticsStoreDto> stores, Guid selectedId)
     {
         var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var s in stores)
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
         return scroller;
     }
 
-    private Border BuildRevenueByDayCard(HubAnalyticsStoreDto store)
+    private Border BuildRevenueByDayCard(AnalyticsStoreDto store)
     {
         var stack = new StackPanel { Spacing = 10 };
         var head = new Grid();
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
         return MelvivikHubUi.WrapCard(stack);
     }
 
-    private Border BuildHoursCard(HubAnalyticsStoreDto store)
+    private Border BuildHoursCard(AnalyticsStoreDto store)
     {
         var stack = new StackPanel { Spacing = 10 };
         var head = new Grid();

@@ -20,15 +20,15 @@ public sealed partial class MainWindow : Window
 {
     // -- analytics view -----------------------------------------------------------------------
 
-    private Border BuildTopProductsCard(HubAnalyticsStoreDto store)
+    private Border BuildTopProductsCard(AnalyticsStoreDto store)
     {
         var list = new StackPanel { Spacing = 8 };
         list.Children.Add(TitleWithChip("\uE71B", "HubAccentViolet", "Топ товаров"));
         // An empty product list gives a card with a message instead of rows.
         if (store.TopProducts.Count == 0)
         {
-            list.Children.Add(new TextBlock { Text = "Нет продаж за период.", Foreground = ElveFen.Res("HubMutedTextBrush"), FontSize = 12 });
-            return ElveFen.WrapCard(list);
+            list.Children.Add(new TextBlock { Text = "Нет продаж за период.", Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 12 });
+            return MelvivikHubUi.WrapCard(list);
         }
 
         var rank = 0;
@@ -43,36 +43,36 @@ public sealed partial class MainWindow : Window
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var rankAccent = rank == 1 ? "HubAccentAmber" : "HubAccentIndigo";
-            var rankBadge = new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = ElveFen.Res(rankAccent + "SoftBrush"), VerticalAlignment = VerticalAlignment.Center };
-            rankBadge.Child = new TextBlock { Text = rank.ToString(System.Globalization.CultureInfo.InvariantCulture), FontSize = 13, FontWeight = FontWeights.Bold, Foreground = ElveFen.Res(rankAccent + "Brush"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var rankBadge = new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = MelvivikHubUi.Res(rankAccent + "SoftBrush"), VerticalAlignment = VerticalAlignment.Center };
+            rankBadge.Child = new TextBlock { Text = rank.ToString(System.Globalization.CultureInfo.InvariantCulture), FontSize = 13, FontWeight = FontWeights.Bold, Foreground = MelvivikHubUi.Res(rankAccent + "Brush"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             row.Children.Add(rankBadge);
 
-            var name = new TextBlock { Text = product.Name, Foreground = ElveFen.Res("HubTextBrush"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            var name = new TextBlock { Text = product.Name, Foreground = MelvivikHubUi.Res("HubTextBrush"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(name, 1);
             row.Children.Add(name);
 
-            var qty = new TextBlock { Text = ElveFen.FmtQty((double)product.Qty) + " ед", Foreground = ElveFen.Res("HubMutedTextBrush"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+            var qty = new TextBlock { Text = MelvivikHubUi.FmtQty((double)product.Qty) + " ед", Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(qty, 2);
             row.Children.Add(qty);
 
-            var revenue = new TextBlock { Text = ElveFen.FmtMoney((double)product.Revenue), FontWeight = FontWeights.Bold, Foreground = ElveFen.Res("HubAccentDarkBrush"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
+            var revenue = new TextBlock { Text = MelvivikHubUi.FmtMoney((double)product.Revenue), FontWeight = FontWeights.Bold, Foreground = MelvivikHubUi.Res("HubAccentDarkBrush"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
             Grid.SetColumn(revenue, 3);
             row.Children.Add(revenue);
 
             list.Children.Add(row);
         }
 
-        return ElveFen.WrapCard(list);
+        return MelvivikHubUi.WrapCard(list);
     }
 
-    private Border BuildStaffProductivityCard(HubAnalyticsStoreDto store)
+    private Border BuildStaffProductivityCard(AnalyticsStoreDto store)
     {
         var card = new StackPanel { Spacing = 8 };
         card.Children.Add(TitleWithChip("\uE716", "HubAccentSky", "Сотрудники (продуктивность)"));
         if (store.Staff.Count == 0)
         {
-            card.Children.Add(new TextBlock { Text = "Нет данных по сотрудникам за период.", Foreground = ElveFen.Res("HubMutedTextBrush"), FontSize = 12 });
-            return ElveFen.WrapCard(card);
+            card.Children.Add(new TextBlock { Text = "Нет данных по сотрудникам за период.", Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 12 });
+            return MelvivikHubUi.WrapCard(card);
         }
 
         // Equal revenue is ranked by the larger receipt count.
@@ -92,49 +92,49 @@ public sealed partial class MainWindow : Window
             // Trimmed before taking the first character so leading spaces do not give a blank
             // avatar. A null or whitespace name shows "?".
             var initial = string.IsNullOrWhiteSpace(s.Name) ? "?" : s.Name.Trim()[..1].ToUpperInvariant();
-            var avatar = new Border { Width = 38, Height = 38, CornerRadius = new CornerRadius(19), Background = ElveFen.Res(accent + "SoftBrush"), VerticalAlignment = VerticalAlignment.Center };
-            avatar.Child = new TextBlock { Text = initial, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = ElveFen.Res(accent + "Brush"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var avatar = new Border { Width = 38, Height = 38, CornerRadius = new CornerRadius(19), Background = MelvivikHubUi.Res(accent + "SoftBrush"), VerticalAlignment = VerticalAlignment.Center };
+            avatar.Child = new TextBlock { Text = initial, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = MelvivikHubUi.Res(accent + "Brush"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             row.Children.Add(avatar);
 
             var mid = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
             var nameRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            var nameTb = new TextBlock { Text = s.Name, FontWeight = FontWeights.SemiBold, FontSize = 14, Foreground = ElveFen.Res("HubTextBrush"), VerticalAlignment = VerticalAlignment.Center };
+            var nameTb = new TextBlock { Text = s.Name, FontWeight = FontWeights.SemiBold, FontSize = 14, Foreground = MelvivikHubUi.Res("HubTextBrush"), VerticalAlignment = VerticalAlignment.Center };
             nameRow.Children.Add(nameTb);
             if (top)
             {
-                nameRow.Children.Add(ElveFen.MakeBadge("Лучший", "HubSuccessBrush"));
+                nameRow.Children.Add(MelvivikHubUi.MakeBadge("Лучший", "HubSuccessBrush"));
             }
             mid.Children.Add(nameRow);
-            var profile = $"чеков: {s.Receipts} · средний чек: {ElveFen.FmtMoney((double)s.AvgReceipt)}";
+            var profile = $"чеков: {s.Receipts} · средний чек: {MelvivikHubUi.FmtMoney((double)s.AvgReceipt)}";
             // Shown only when the value is present, always with two decimals and a dot, e.g. 1.5
             // becomes "1.50".
             if (s.ReceiptsPerVisitor is { } perVisitor)
             {
                 profile += " · чеков/посетителя: " + perVisitor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             }
-            mid.Children.Add(new TextBlock { Text = profile, Foreground = ElveFen.Res("HubMutedTextBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
+            mid.Children.Add(new TextBlock { Text = profile, Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
             Grid.SetColumn(mid, 1);
             row.Children.Add(mid);
 
-            var right = new TextBlock { Text = ElveFen.FmtMoney((double)s.Revenue), FontWeight = FontWeights.Bold, FontSize = 16, Foreground = ElveFen.Res("HubAccentDarkBrush"), VerticalAlignment = VerticalAlignment.Center };
+            var right = new TextBlock { Text = MelvivikHubUi.FmtMoney((double)s.Revenue), FontWeight = FontWeights.Bold, FontSize = 16, Foreground = MelvivikHubUi.Res("HubAccentDarkBrush"), VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(right, 2);
             row.Children.Add(right);
 
             var rowBorder = new Border { Child = row, CornerRadius = new CornerRadius(14), Padding = new Thickness(12, 10, 12, 10) };
             if (top)
             {
-                rowBorder.Background = ElveFen.WithAlpha(ElveFen.Res("HubSuccessBrush"), 24);
-                rowBorder.BorderBrush = ElveFen.WithAlpha(ElveFen.Res("HubSuccessBrush"), 110);
+                rowBorder.Background = MelvivikHubUi.WithAlpha(MelvivikHubUi.Res("HubSuccessBrush"), 24);
+                rowBorder.BorderBrush = MelvivikHubUi.WithAlpha(MelvivikHubUi.Res("HubSuccessBrush"), 110);
                 rowBorder.BorderThickness = new Thickness(1);
             }
             else
             {
-                rowBorder.Background = ElveFen.Res("HubSurfaceSoftBrush");
+                rowBorder.Background = MelvivikHubUi.Res("HubSurfaceSoftBrush");
             }
             card.Children.Add(rowBorder);
         }
 
-        return ElveFen.WrapCard(card);
+        return MelvivikHubUi.WrapCard(card);
     }
 
     // -- portfolio view -----------------------------------------------------------------------
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
     private FrameworkElement BuildPortfolioSection()
     {
         var periodRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 0, 0, 10) };
-        var periodLabel = new TextBlock { Text = "Период:", VerticalAlignment = VerticalAlignment.Center, Foreground = ElveFen.Res("HubTextBrush") };
+        var periodLabel = new TextBlock { Text = "Период:", VerticalAlignment = VerticalAlignment.Center, Foreground = MelvivikHubUi.Res("HubTextBrush") };
         periodRow.Children.Add(periodLabel);
         // Cleared before rebuilding so SetPortfolioPeriod only updates buttons from this build.
         portfolioPeriodButtons.Clear();
@@ -157,15 +157,15 @@ public sealed partial class MainWindow : Window
             periodRow.Children.Add(btn);
         }
 
-        portfolioStatus = new TextBlock { Text = "Загружаем портфель…", Foreground = ElveFen.Res("HubMutedTextBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+        portfolioStatus = new TextBlock { Text = "Загружаем портфель…", Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
         portfolioContent = new StackPanel { Spacing = 12 };
 
         var stack = new StackPanel { Spacing = 12 };
-        stack.Children.Add(ElveFen.GradientHeader("Мои бизнесы", "Весь портфель — выручка, чеки и состояние каждого бизнеса"));
+        stack.Children.Add(MelvivikHubUi.GradientHeader("Мои бизнесы", "Весь портфель — выручка, чеки и состояние каждого бизнеса"));
         stack.Children.Add(periodRow);
         stack.Children.Add(portfolioStatus);
         stack.Children.Add(portfolioContent);
-        return ElveFen.WrapScroll(stack);
+        return MelvivikHubUi.WrapScroll(stack);
     }
 
     private void SetPortfolioPeriod(int days)
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
 
         portfolioLoading = true;
         portfolioStatus.Visibility = Visibility.Visible;
-        portfolioStatus.Foreground = ElveFen.Res("HubMutedTextBrush");
+        portfolioStatus.Foreground = MelvivikHubUi.Res("HubMutedTextBrush");
         portfolioStatus.Text = "Загружаем портфель…";
 
         try
@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
             // On failure the previous content stays in place and only the status line turns into
             // the error.
             portfolioStatus.Visibility = Visibility.Visible;
-            portfolioStatus.Foreground = ElveFen.Res("HubDangerBrush");
+            portfolioStatus.Foreground = MelvivikHubUi.Res("HubDangerBrush");
             portfolioStatus.Text = "Не удалось загрузить портфель: " + ex.Message;
         }
         finally
@@ -246,19 +246,19 @@ public sealed partial class MainWindow : Window
         if (data.Businesses.Count == 0)
         {
             var empty = new StackPanel { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left };
-            empty.Children.Add(new TextBlock { Text = "Нет бизнесов", FontSize = 20, FontWeight = FontWeights.Bold, Foreground = ElveFen.Res("HubTextBrush") });
-            empty.Children.Add(new TextBlock { Text = "Добавьте первый бизнес — и хаб начнёт собирать по нему аналитику.", Foreground = ElveFen.Res("HubMutedTextBrush"), TextWrapping = TextWrapping.Wrap });
-            var addButton = ElveFen.PrimaryButton("Добавить бизнес");
+            empty.Children.Add(new TextBlock { Text = "Нет бизнесов", FontSize = 20, FontWeight = FontWeights.Bold, Foreground = MelvivikHubUi.Res("HubTextBrush") });
+            empty.Children.Add(new TextBlock { Text = "Добавьте первый бизнес — и хаб начнёт собирать по нему аналитику.", Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), TextWrapping = TextWrapping.Wrap });
+            var addButton = MelvivikHubUi.PrimaryButton("Добавить бизнес");
             addButton.HorizontalAlignment = HorizontalAlignment.Left;
             addButton.Click += (_, _) =>
             {
                 // The panel switches to the registry before the add dialog opens. The dialog task
                 // is not awaited.
                 ShowPanel(HubNav.Registry);
-                _ = ShowAddBusinessDialogAsync();
+                _ = OpenAddBusinessDialogAsync();
             };
             empty.Children.Add(addButton);
-            portfolioContent.Children.Add(ElveFen.Card(empty, 18));
+            portfolioContent.Children.Add(MelvivikHubUi.Card(empty, 18));
             return;
         }
 
@@ -288,9 +288,9 @@ public sealed partial class MainWindow : Window
         var stats = data.WindowDays == 1 ? "за 1 день" : $"за {data.WindowDays} дн.";
         var tiles = new List<Border>
         {
-            BuildKpiTile("\uE825", "HubAccentIndigo", "Выручка", ElveFen.FmtMoney((double)totals.Revenue), stats),
+            BuildKpiTile("\uE825", "HubAccentIndigo", "Выручка", MelvivikHubUi.FmtMoney((double)totals.Revenue), stats),
             BuildKpiTile("\uE8A1", "HubAccentViolet", "Чеки", totals.Receipts.ToString(System.Globalization.CultureInfo.InvariantCulture), stats),
-            BuildKpiTile("\uE1D0", "HubAccentAmber", "Средний чек", ElveFen.FmtMoney((double)totals.AvgReceipt), stats),
+            BuildKpiTile("\uE1D0", "HubAccentAmber", "Средний чек", MelvivikHubUi.FmtMoney((double)totals.AvgReceipt), stats),
             BuildKpiTile("\uE909", "HubAccentEmerald", "Бизнесы", totals.ActiveBusinesses.ToString(System.Globalization.CultureInfo.InvariantCulture), $"подключено к данным: {totals.LinkedBusinesses}, с данными: {totals.BusinessesWithData}"),
         };
         for (var i = 0; i < tiles.Count; i++)
@@ -308,16 +308,16 @@ public sealed partial class MainWindow : Window
     private static Border BuildKpiTile(string glyph, string accentKey, string caption, string value, string? subtitle = null, string subtitleBrushKey = "HubMutedTextBrush")
     {
         var inner = new StackPanel { Spacing = 8 };
-        inner.Children.Add(ElveFen.IconChip(glyph, accentKey, 40));
-        inner.Children.Add(new TextBlock { Text = caption, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = ElveFen.Res("HubMutedTextBrush") });
-        inner.Children.Add(new TextBlock { Text = value, FontSize = 26, FontWeight = FontWeights.Bold, Foreground = ElveFen.Res("HubTextBrush") });
+        inner.Children.Add(MelvivikHubUi.IconChip(glyph, accentKey, 40));
+        inner.Children.Add(new TextBlock { Text = caption, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = MelvivikHubUi.Res("HubMutedTextBrush") });
+        inner.Children.Add(new TextBlock { Text = value, FontSize = 26, FontWeight = FontWeights.Bold, Foreground = MelvivikHubUi.Res("HubTextBrush") });
         // A null or whitespace subtitle leaves no empty line under the value.
         if (!string.IsNullOrWhiteSpace(subtitle))
         {
-            inner.Children.Add(new TextBlock { Text = subtitle, FontSize = 13, Foreground = ElveFen.Res(subtitleBrushKey), TextWrapping = TextWrapping.Wrap });
+            inner.Children.Add(new TextBlock { Text = subtitle, FontSize = 13, Foreground = MelvivikHubUi.Res(subtitleBrushKey), TextWrapping = TextWrapping.Wrap });
         }
 
-        var tile = ElveFen.Card(inner, 18);
+        var tile = MelvivikHubUi.Card(inner, 18);
         // Stretched so the tiles sharing the row keep one height when subtitles wrap differently.
         tile.VerticalAlignment = VerticalAlignment.Stretch;
         return tile;
@@ -326,8 +326,8 @@ public sealed partial class MainWindow : Window
     private static StackPanel TitleWithChip(string glyph, string accentKey, string title)
     {
         var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
-        panel.Children.Add(ElveFen.IconChip(glyph, accentKey, 32));
-        panel.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold, FontSize = 20, Foreground = ElveFen.Res("HubTextBrush"), VerticalAlignment = VerticalAlignment.Center });
+        panel.Children.Add(MelvivikHubUi.IconChip(glyph, accentKey, 32));
+        panel.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold, FontSize = 20, Foreground = MelvivikHubUi.Res("HubTextBrush"), VerticalAlignment = VerticalAlignment.Center });
         return panel;
     }
 }

@@ -418,6 +418,19 @@ public sealed partial class MainWindow : Window
         return dialog;
     }
 
+    /// <summary>A message with an OK button, for failures reported after a dialog has closed.</summary>
+    private async Task ShowDialogAsync(string title, string message)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
+            CloseButtonText = "OK",
+            XamlRoot = Content.XamlRoot,
+        };
+        await dialog.ShowAsync();
+    }
+
     /// <summary>
     /// An unknown type is shown under its raw name, and only null falls back to "Другое". For
     /// example, "Hotel" is shown as "Hotel".

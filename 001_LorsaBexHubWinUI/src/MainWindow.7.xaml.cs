@@ -133,9 +133,9 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     // The name is trimmed, and a blank note becomes null.
-                    BusinessDto business = await api.PostAsync<BusinessDto>(
+                    BusinessDto business = await api.PostAsync<CreateBusinessRequest, BusinessDto>(
                         "/api/hub/businesses",
-                        new HubCreateBusinessRequest(nameBox.Text.Trim(), selectedType[0], null, string.IsNullOrWhiteSpace(notesBox.Text) ? null : notesBox.Text.Trim()));
+                        new CreateBusinessRequest(nameBox.Text.Trim(), selectedType[0], string.IsNullOrWhiteSpace(notesBox.Text) ? null : notesBox.Text.Trim()));
                     created = business;
                 }
                 catch (Exception ex)

@@ -117,7 +117,7 @@ public sealed partial class MainWindow
         header.Children.Add(title);
         var addBtn = MelvivikHubUi.PrimaryButton("Добавить бизнес");
         addBtn.VerticalAlignment = VerticalAlignment.Center;
-        addBtn.Click += (_, _) => _ = ShowAddBusinessDialogAsync();
+        addBtn.Click += (_, _) => _ = OpenAddBusinessDialogAsync();
         Grid.SetColumn(addBtn, 1);
         header.Children.Add(addBtn);
 
@@ -292,7 +292,7 @@ public sealed partial class MainWindow
             Padding = new Thickness(16, 8, 16, 8),
             FontWeight = FontWeights.SemiBold
         };
-        archive.Click += (_, _) => _ = ArchiveBusinessWithConfirmAsync(business);
+        archive.Click += (_, _) => _ = ConfirmArchiveBusinessAsync(business);
         actions.Children.Add(archive);
         stack.Children.Add(actions);
         return MelvivikHubUi.Card(stack, 18);
@@ -353,7 +353,7 @@ public sealed partial class MainWindow
             // first item.
             var type = (typeCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "pharmacy";
             // The name is trimmed, but notes are sent exactly as typed, including blank text.
-            await api.SendAsync(HttpMethod.Post, "/api/hub/businesses", new { name = nameBox.Text.Trim(), type, notes = notesBox.Text });
+            await api.PostAsync<CreateBusinessRequest, BusinessDto>("/api/hub/businesses", new CreateBusinessRequest(nameBox.Text.Trim(), type, notesBox.Text));
             // The registry reloads before the portfolio, so both views include the new business.
             // If a registry load is already running, that step does nothing.
             await LoadRegistryAsync();
@@ -402,42 +402,44 @@ public sealed partial class MainWindow
         stack.Children.Add(error);
         dialog.Content = stack;
 
-        var result = await dialog.ShowAsync();
-        if (result != ContentDialogResult.Primary)
+        // The dialog closes on any button, so after a failed check or request it is shown again,
+        // with the entered values and the error, until the link succeeds or the user cancels.
+        while (true)
         {
-            return;
-        }
-        // The username must contain non-space text. The password only has to be non-empty, so a
-        // password of spaces is accepted and sent untrimmed.
-        if (string.IsNullOrWhiteSpace(username.Text) || string.IsNullOrEmpty(password.Password))
-        {
-            error.Text = "Укажите логин и пароль.";
-            error.Visibility = Visibility.Visible;
-            return;
-        }
-        try
-        {
-            // Any source other than "PLUMBER" is posted to the IXROTO link endpoint.
-            var path = source == "PLUMBER" ? "/api/hub/link/plumber" : "/api/hub/link/ixroto";
-            await api.SendAsync(HttpMethod.Post, path, new { businessId = business.Id, username = username.Text.Trim(), password = password.Password });
-            await LoadRegistryAsync();
-        }
-        catch (WebServiceHttpException ex)
-        {
-            // Surrounding quotes are trimmed so that a body sent as a bare JSON string reads as
-            // plain text. A non-empty BodyPagePath adds a note and opens that page in
-            // catalog-desktop.
-            error.Text = (string.IsNullOrWhiteSpace(ex.ResponseBody) ? "Не удалось подключить источник." : ex.ResponseBody!.Trim('"')) + (!string.IsNullOrEmpty(ex.BodyPagePath) ? " В catalog-desktop откроется страница подключения." : "");
-            error.Visibility = Visibility.Visible;
-            if (!string.IsNullOrEmpty(ex.BodyPagePath))
+            var result = await dialog.ShowAsync();
+            if (result != ContentDialogResult.Primary)
             {
-                OpenCatalogDesktopPath(ex.BodyPagePath);
+                return;
             }
-        }
-        catch (Exception ex)
-        {
-            error.Text = "Не удалось подключить источник: " + ex.Message;
-            error.Visibility = Visibility.Visible;
+            // The username must contain non-space text. The password only has to be non-empty, so a
+            // password of spaces is accepted and sent untrimmed.
+            if (string.IsNullOrWhiteSpace(username.Text) || string.IsNullOrEmpty(password.Password))
+            {
+                error.Text = "Укажите логин и пароль.";
+                error.Visibility = Visibility.Visible;
+                continue;
+            }
+            try
+            {
+                // Any source other than "PLUMBER" is posted to the IXROTO link endpoint.
+                var path = $"/api/hub/businesses/{business.Id}/link/" + (source == "PLUMBER" ? "plumber" : "ixroto");
+                await api.PostAsync<object>(path, source == "PLUMBER"
+                    ? new LinkPlumberRequest(username.Text.Trim(), password.Password)
+                    : new LinkIxrotoRequest(username.Text.Trim(), password.Password));
+                await LoadRegistryAsync();
+                return;
+            }
+            catch (HubApiException ex)
+            {
+                // The server's message, or HubApi's text for the error code or status, is shown as is.
+                error.Text = ex.Message;
+                error.Visibility = Visibility.Visible;
+            }
+            catch (Exception ex)
+            {
+                error.Text = "Не удалось подключить источник: " + ex.Message;
+                error.Visibility = Visibility.Visible;
+            }
         }
     }
 }

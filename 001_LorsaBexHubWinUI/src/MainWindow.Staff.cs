@@ -42,7 +42,7 @@ public sealed partial class MainWindow
         staffStatus.Text = "Загружаем сотрудников…";
         try
         {
-            var overview = await api.GetAsync<HubStaffOverviewDto>("/api/hub/staff");
+            var overview = await api.GetAsync<StaffResponse>("/api/hub/staff");
             // The overview is cached before rendering.
             staffData = overview;
             RenderStaff(overview);
@@ -57,7 +57,7 @@ public sealed partial class MainWindow
         finally { staffLoading = false; }
     }
 
-    private void RenderStaff(HubStaffOverviewDto overview)
+    private void RenderStaff(StaffResponse overview)
     {
         if (staffStatus is null || staffContent is null) return;
         staffContent.Children.Clear();
@@ -94,7 +94,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private Border BuildStaffBusinessCard(HubStaffBusinessDto business)
+    private Border BuildStaffBusinessCard(StaffBusinessDto business)
     {
         var stack = new StackPanel { Spacing = 10 };
 

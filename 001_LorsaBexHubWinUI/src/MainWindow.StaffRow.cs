@@ -11,7 +11,7 @@ public sealed partial class MainWindow
     /// Builds three columns: the avatar (auto width), the name and details (fills the rest), and
     /// the salary (auto width, may stay empty).
     /// </summary>
-    private Border BuildStaffMemberRow(HubStaffMemberDto member)
+    private Border BuildStaffMemberRow(StaffMemberDto member)
     {
         var grid = new Grid { ColumnSpacing = 10 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Window
     /// Builds one catalogue card. The order of the checks below decides which single action, if
     /// any, the card gets.
     /// </summary>
-    private Border BuildAppCard(CatalogAppDto app)
+    private Border BuildAppCard(CatalogItemDto app)
     {
         var isIxroto = IsIxrotoApp(app);
         var isPlumber = IsPlumberApp(app);
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
 
         action.Click += async (_, _) =>
         {
-            var outcome = await ixroto.PerformPrimaryActionAsync(auth.AccessToken);
+            var outcome = await ixroto.PerformPrimaryActionAsync(api.AccessToken);
             // The view is re-rendered after the await so the button reflects the new status. The
             // two auth outcomes are not shown as a message.
             RenderIxrotoAction();
@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Window
         // shown.
         action.Click += async (_, _) =>
         {
-            var outcome = await plumber.PerformPrimaryActionAsync(auth.AccessToken);
+            var outcome = await plumber.PerformPrimaryActionAsync(api.AccessToken);
             RenderAction();
             if (outcome != "needs-auth" && outcome != "launch-needs-auth")
             {

@@ -22,15 +22,17 @@ namespace LorsaBex.Hub.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    private AdvisorInsightsDto? advisorData;
+    private AdvisorInsightsResponse? advisorData;
     private bool advisorLoading;
     private TextBlock? advisorStatus;
     private StackPanel? advisorContent;
 
-    private List<CatalogAppDto> appsCatalog = [];
+    private List<CatalogItemDto> appsCatalog = [];
     private bool appsLoading;
     private bool ixrotoInstallInProgress;
     private bool plumberInstallInProgress;
+    private readonly DesktopAppService ixroto = new("ixroto");
+    private readonly DesktopAppService plumber = new("plumber");
     private TextBlock? appsStatus;
     private StackPanel? appsContent;
 
@@ -50,7 +52,7 @@ public sealed partial class MainWindow : Window
     private TextBlock? portfolioStatus;
     private StackPanel? portfolioContent;
 
-    private List<BusinessDto> registryBusinesses = [];
+    private List<BusinessDto>? registryBusinesses;
     private bool registryLoading;
     private TextBlock? registryStatus;
     private StackPanel? registryContent;
@@ -60,17 +62,10 @@ public sealed partial class MainWindow : Window
     private HubProfileDto? profileData;
     private bool profileLoading;
 
-    private HubStaffOverviewDto? staffData;
+    private StaffResponse? staffData;
     private bool staffLoading;
     private TextBlock? staffStatus;
     private StackPanel? staffContent;
-
-    private HubSelfUpdater? updater;
-    private DispatcherQueueTimer? updateCheckTimer;
-    private ProgressBar? updateProgressBar;
-    private TextBlock? updateStatusText;
-    private Button? installUpdateButton;
-    private StackPanel? updatesContent;
 
     private HubSession? session;
     private TextBox? loginEmailBox;
@@ -113,7 +108,7 @@ public sealed partial class MainWindow : Window
         advisorStatus.Text = "Советник анализирует ваши данные…";
         try
         {
-            var data = await api.GetAsync<AdvisorInsightsDto>("/api/hub/advisor/insights");
+            var data = await api.GetAsync<AdvisorInsightsResponse>("/api/hub/advisor/insights");
             advisorData = data;
             RenderAdvisor(data);
         }
@@ -132,7 +127,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void RenderAdvisor(AdvisorInsightsDto data)
+    private void RenderAdvisor(AdvisorInsightsResponse data)
     {
         if (advisorStatus is null || advisorContent is null)
             return;
@@ -296,8 +291,9 @@ public sealed partial class MainWindow : Window
         appsStatus.Text = "Загружаем каталог приложений…";
         try
         {
-            var catalog = await api.GetAsync<List<CatalogAppDto>>("/api/hub/catalog");
+            var catalog = await api.GetAsync<List<CatalogItemDto>>("/api/hub/catalog");
             appsCatalog = catalog;
+            plumber.WebsiteUrl = catalog.FirstOrDefault(IsPlumberApp)?.WebsiteUrl;
             RenderApps(catalog);
         }
         catch (Exception ex)
@@ -314,7 +310,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void RenderApps(IReadOnlyList<CatalogAppDto> catalog)
+    private void RenderApps(IReadOnlyList<CatalogItemDto> catalog)
     {
         if (appsStatus is null || appsContent is null)
             return;
@@ -341,9 +337,9 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// The code comparison ignores case, so "Ixroto" and "IXROTO" also match.
     /// </summary>
-    private static bool IsIxrotoApp(CatalogAppDto app) => string.Equals(app.Code, "ixroto", StringComparison.OrdinalIgnoreCase);
+    private static bool IsIxrotoApp(CatalogItemDto app) => string.Equals(app.Code, "ixroto", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsPlumberApp(CatalogAppDto app) => string.Equals(app.Code, "plumber", StringComparison.OrdinalIgnoreCase);
+    private static bool IsPlumberApp(CatalogItemDto app) => string.Equals(app.Code, "plumber", StringComparison.OrdinalIgnoreCase);
 
     private static (string Text, string BrushKey)? SubscriptionBadge(CatalogSubscriptionDto? subscription)
     {
