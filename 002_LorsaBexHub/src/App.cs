@@ -60,7 +60,7 @@ public partial class App : Application
             await AuthFlow.TryRefreshAsync();
 
             if (!string.IsNullOrWhiteSpace(session.AccessToken))
-                SetRoot(RootKind.Main);
+                SetRoot(RootKind.Hub);
         }
 
         // Not awaited, so the update check runs alongside startup after the root is chosen.

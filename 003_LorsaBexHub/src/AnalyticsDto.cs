@@ -24,3 +24,23 @@ public sealed record AnalyticsStaffDto(
     decimal Revenue,
     decimal AvgReceipt,
     double? ReceiptsPerVisitor);
+
+/// <summary>
+/// One store of a business for the period asked. Visitors, ConversionPct and VisitorsByHour are
+/// null when the store has no counter camera (HasCounter false).
+/// </summary>
+public sealed record AnalyticsStoreDto(
+    Guid StoreId,
+    string Name,
+    string Type,
+    bool HasCounter,
+    decimal Revenue,
+    int Receipts,
+    decimal AvgReceipt,
+    int? Visitors,
+    double? ConversionPct,
+    List<AnalyticsDayPointDto> RevenueByDay,
+    List<int> ReceiptsByHour,
+    List<int>? VisitorsByHour,
+    List<AnalyticsTopProductDto> TopProducts,
+    List<AnalyticsStaffDto> Staff);

@@ -1,5 +1,4 @@
 using LorsaBex.Hub;
-using LorsaBex.Hub.Widgets;
 
 namespace LorsaBex.Hub;
 

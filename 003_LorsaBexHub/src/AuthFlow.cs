@@ -119,6 +119,8 @@ public static class AuthFlow
         session.OwnerName = result.OwnerName;
         session.Email = result.Email;
         await session.SaveTokenAsync(result.AccessToken);
+        // A new session: the next 401 may redirect to sign-in again.
+        SessionExpiry.Reset();
     }
 
     /// <summary>По коду отказа входа — понятный текст (401 неверный пароль, 403 приостановлен и т.д.).</summary>

@@ -18,9 +18,9 @@ namespace LorsaBex.Hub
     [property: JsonPropertyName("revenue")] decimal? Revenue,
     [property: JsonPropertyName("receipts")] int? Receipts,
     [property: JsonPropertyName("avgReceipt")] decimal? AvgReceipt,
-    [property: JsonPropertyName("revenueByDay")] List<PortfolioDayPointDto> RevenueByDay,
+    [property: JsonPropertyName("revenueByDay")] List<RevenuePointDto> RevenueByDay,
     [property: JsonPropertyName("subscriptionStatus")] string SubscriptionStatus,
-    [property: JsonPropertyName("collection")] CollectionProgressDto Collection
+    [property: JsonPropertyName("collection")] HubCollectionDto Collection
 );
 
     /// <summary>

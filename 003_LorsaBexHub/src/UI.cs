@@ -1,5 +1,3 @@
-using LorsaBex.Hub.Services;
-
 namespace LorsaBex.Hub
 {
     /// <summary>

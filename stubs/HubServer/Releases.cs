@@ -5,7 +5,7 @@ using System.Text;
 
 namespace HubServer;
 
-public sealed record ReleaseOut(string Version, string DownloadUrl, string Sha256, string? Notes, DateTimeOffset? PublishedAtUtc);
+public sealed record ReleaseOut(string Version, string DownloadUrl, string Sha256, string? ReleaseNotes, DateTimeOffset? PublishedAtUtc);
 
 /// <summary>
 /// Release packages of each channel, built in memory on first request: a zip holding the file the

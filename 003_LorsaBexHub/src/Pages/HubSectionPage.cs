@@ -84,6 +84,9 @@ public abstract class HubSectionPage : ContentPage
     {
         base.OnAppearing();
         HookConnectivityOnce();
+        // Only the visible section reloads when the network comes back; OnDisappearing unhooks.
+        AppServices.Get<ConnectivityService>().NetworkRestored -= OnNetworkRestored;
+        AppServices.Get<ConnectivityService>().NetworkRestored += OnNetworkRestored;
         UpdateSyncHint();
         try
         {
@@ -96,6 +99,18 @@ public abstract class HubSectionPage : ContentPage
         }
         catch (Exception ex) { SetStatus("Ошибка загрузки: " + Formats.Friendly(ex)); }
     }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        AppServices.Get<ConnectivityService>().NetworkRestored -= OnNetworkRestored;
+    }
+
+    private void OnNetworkRestored() => MainThread.BeginInvokeOnMainThread(async () =>
+    {
+        try { await LoadAsync(useCacheFirst: false); }
+        catch (Exception ex) { SetStatus("Ошибка обновления: " + Formats.Friendly(ex)); }
+    });
 
     private void AnimateAppear()
     {

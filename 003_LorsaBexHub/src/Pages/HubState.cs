@@ -1,5 +1,3 @@
-using LorsaBex.Hub.Services;
-
 namespace LorsaBex.Hub.Pages;
 
 /// <summary>Shared period selector state. Defaults to the last 7 days.</summary>

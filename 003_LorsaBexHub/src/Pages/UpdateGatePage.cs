@@ -182,7 +182,7 @@ public sealed class UpdateGatePage : ContentPage
     private void Refresh()
     {
         var state = updater.CurrentState;
-        if (state == UpdateState.UpdateAvailable || state == UpdateState.Downloading)
+        if (state == UpdateState.Available || state == UpdateState.Downloading)
         {
             versionLabel.Text = "Доступно обновление " + updater.AvailableVersion;
             ApplyNotes();

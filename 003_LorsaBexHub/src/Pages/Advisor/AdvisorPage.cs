@@ -1,5 +1,3 @@
-using LorsaBex.Hub.Widgets;
-
 namespace LorsaBex.Hub.Pages.Advisor;
 
 /// <summary>
@@ -28,7 +26,7 @@ public sealed class AdvisorPage : HubSectionPage
             "/api/hub/advisor/insights",
             CacheKey,
             Render,
-            useCacheFirst);
+            useCacheFirst, 3);
     }
 
     private void Render(AdvisorInsightsResponse data)
@@ -67,7 +65,7 @@ public sealed class AdvisorPage : HubSectionPage
             body.Children.Add(new EmptyStateView(
                 Icons.Lightbulb,
                 "Пока нет советов. Подключите бизнесы — советник начнёт находить точки роста.",
-                accent: Theme.AccentIndigo,
+                accentStrong: Theme.AccentIndigo,
                 accentSoft: Theme.AccentIndigoSoft));
             return;
         }

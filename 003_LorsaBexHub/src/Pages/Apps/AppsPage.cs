@@ -44,7 +44,7 @@ public sealed class AppsPage : HubSectionPage
         // An empty list shows a placeholder card instead of a blank page.
         if (catalog.Count == 0)
         {
-            body.Children.Add(new EmptyStateView(MaterialSymbols.Apps, "Каталог пока пуст.",
+            body.Children.Add(new EmptyStateView(Icons.Apps, "Каталог пока пуст.",
                 null, null, Theme.AccentIndigo, Theme.AccentIndigoSoft));
             return;
         }

@@ -1,6 +1,5 @@
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
-using LorsaBex.Hub.Pages.Navigation;
 
 namespace LorsaBex.Hub.Pages.Auth;
 
@@ -43,13 +42,13 @@ public sealed class LoginPage : ContentPage
             }
         };
 
-        var eye = UI.IconButton(MaterialIcons.Visibility, Theme.TextPlaceholder, Colors.Transparent, 40, 22);
+        var eye = UI.IconButton(Icons.Visibility, Theme.TextPlaceholder, Colors.Transparent, 40, 22);
         eye.Clicked += (_, _) =>
         {
             passwordEntry.IsPassword = !passwordEntry.IsPassword;
             // The icon shows the action a tap will take: while the text is hidden it offers
             // Visibility, while shown it offers VisibilityOff.
-            eye.Text = passwordEntry.IsPassword ? MaterialIcons.Visibility : MaterialIcons.VisibilityOff;
+            eye.Text = passwordEntry.IsPassword ? Icons.Visibility : Icons.VisibilityOff;
         };
 
         var registerButton = new Button
@@ -90,7 +89,7 @@ public sealed class LoginPage : ContentPage
                 {
                     new Label { Text = "Вход в аккаунт", FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = Theme.TextPrimary },
                     UI.InputField("\uE158", emailEntry),
-                    UI.InputField(MaterialIcons.Lock, passwordEntry, eye),
+                    UI.InputField(Icons.Lock, passwordEntry, eye),
                     loginButton,
                     registerButton,
                     statusLabel

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using Microsoft.Maui.Graphics;
 using LorsaBex.Hub.Pages.Businesses;
-using LorsaBex.Hub.Pages.Navigation;
 
 namespace LorsaBex.Hub.Pages.Auth;
 
@@ -71,7 +70,7 @@ public sealed class OnboardingPage : ContentPage
             Spacing = 10,
             Children =
             {
-                new IconChip(MaterialIcons.CheckCircle, Theme.AccentEmerald, Theme.AccentEmeraldSoft, 56, 30) { HorizontalOptions = LayoutOptions.Start },
+                new IconChip(Icons.CheckCircle, Theme.AccentEmerald, Theme.AccentEmeraldSoft, 56, 30) { HorizontalOptions = LayoutOptions.Start },
                 new Label { Text = $"Готово, {state.OwnerName}!", FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = Theme.TextPrimary },
                 UI.Muted("Аккаунт создан. Осталось добавить ваш первый бизнес — это займёт меньше минуты.")
             }
@@ -117,7 +116,7 @@ public sealed class OnboardingPage : ContentPage
                 var api = AppServices.Get<ApiClient>();
                 // The raw response is used so a non-success status can be turned into a readable
                 // server message instead of throwing.
-                using var response = await api.PostAsJsonRawAsync("/api/hub/businesses", new SaveBusinessRequest(name, picker.Selected, null));
+                using var response = await api.PostAsJsonRawAsync("/api/hub/businesses", new CreateBusinessRequest(name, picker.Selected, null));
                 if (!response.IsSuccessStatusCode)
                 {
                     var message = await Formats.ReadErrorAsync(response, "Не удалось добавить бизнес.");
@@ -233,7 +232,7 @@ public sealed class OnboardingPage : ContentPage
             Spacing = 10,
             Children =
             {
-                new IconChip(MaterialIcons.Link, sourceColor, sourceSoft, 56, 30) { HorizontalOptions = LayoutOptions.Start },
+                new IconChip(Icons.Link, sourceColor, sourceSoft, 56, 30) { HorizontalOptions = LayoutOptions.Start },
                 new Label { Text = question, FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = Theme.TextPrimary },
                 UI.Muted("Подключите — выручка и чеки появятся в хабе автоматически. Хаб получит доступ только для чтения к аналитике.")
             }

@@ -26,14 +26,14 @@ public sealed class RegisterPage : ContentPage
 
         statusLabel = UI.Muted("");
 
-        var eye = UI.IconButton(MaterialSymbols.Visibility, Theme.TextPlaceholder,
+        var eye = UI.IconButton(Icons.Visibility, Theme.TextPlaceholder,
             Colors.Transparent, 40, 22);
         // Tapping the eye toggles masking and swaps the glyph, so the icon always reflects the
         // state it would switch to: visible-eye while hidden, crossed-eye while shown.
         eye.Clicked += (_, _) =>
         {
             passwordEntry.IsPassword = !passwordEntry.IsPassword;
-            eye.Text = passwordEntry.IsPassword ? MaterialSymbols.Visibility : MaterialSymbols.VisibilityOff;
+            eye.Text = passwordEntry.IsPassword ? Icons.Visibility : Icons.VisibilityOff;
         };
 
         var registerButton = UI.PrimaryButton("Создать аккаунт");
@@ -108,9 +108,9 @@ public sealed class RegisterPage : ContentPage
                 Spacing = 14,
                 Children =
                 {
-                    UI.InputField(MaterialSymbols.Person, nameEntry, null),
-                    UI.InputField(MaterialSymbols.Mail, emailEntry, null),
-                    UI.InputField(MaterialSymbols.Lock, passwordEntry, eye),
+                    UI.InputField(Icons.Person, nameEntry, null),
+                    UI.InputField(Icons.Mail, emailEntry, null),
+                    UI.InputField(Icons.Lock, passwordEntry, eye),
                     UI.InputField("\uE0CD", phoneEntry, null),
                     registerButton,
                     statusLabel,

@@ -163,7 +163,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
     }
 
     // Прогресс-бар первого сбора истории.
-    private static View CollectingBanner(CollectionProgressDto progress)
+    private static View CollectingBanner(HubCollectionDto progress)
     {
         // Clamped to at least 1 so the progress division below cannot divide by zero.
         var required = Math.Max(progress.RequiredDays, 1);
@@ -222,11 +222,11 @@ public sealed class BusinessDashboardPage : HubSectionPage
         grid.RowSpacing = 10;
 
         grid.Add(new MetricTile("Выручка", Formats.MoneyText(totals.Revenue), Theme.Primary,
-            icon: "\uEF63", accent: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
+            glyph: "\uEF63", accentStrong: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
         grid.Add(new MetricTile("Чеки", totals.Receipts.ToString(), null,
-            icon: "\uEF6E", accent: Theme.AccentSky, accentSoft: Theme.AccentSkySoft), 1, 0);
+            glyph: "\uEF6E", accentStrong: Theme.AccentSky, accentSoft: Theme.AccentSkySoft), 1, 0);
         grid.Add(new MetricTile("Средний чек", Formats.MoneyText(totals.AvgReceipt), null,
-            icon: "\uE8CC", accent: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 0, 1);
+            glyph: "\uE8CC", accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 0, 1);
         grid.Add(VisitorsTile(totals), 1, 1);
 
         return grid;
@@ -239,13 +239,13 @@ public sealed class BusinessDashboardPage : HubSectionPage
         // A null Visitors means there is no counter camera; zero is a real value and is shown as
         // "0".
         if (totals.Visitors is not { } visitors)
-            return new MetricTile("Посетители", "—", null, subtext: "Нет камеры-счётчика",
-                icon: "\uE7EF", accent: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
+            return new MetricTile("Посетители", "—", null, delta: "Нет камеры-счётчика",
+                glyph: "\uE7EF", accentStrong: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
 
         return new MetricTile("Посетители", visitors.ToString(), null,
-            subtext: totals.ConversionPct is { } conversion ? $"Конверсия {conversion:0.#}%" : null,
-            subtextColor: Theme.Success,
-            icon: "\uE7EF", accent: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
+            delta: totals.ConversionPct is { } conversion ? $"Конверсия {conversion:0.#}%" : null,
+            deltaColor: Theme.Success,
+            glyph: "\uE7EF", accentStrong: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
     }
 
     private View StorePicker(System.Collections.Generic.List<AnalyticsStoreDto> stores)
@@ -326,7 +326,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         var chart = new ColumnChartView(170);
         // An empty list gives a peak of 0, and a peak of 0 passes no max label to the chart.
         var peak = days.Count > 0 ? days.Max(d => d.Revenue) : 0m;
-        chart.SetData(points, max: peak > 0 ? Formats.MoneyText(peak) : null);
+        chart.SetData(points, maxText: peak > 0 ? Formats.MoneyText(peak) : null);
 
         var stack = new VerticalStackLayout { Spacing = 8 };
         stack.Children.Add(UI.TitleWithIcon("\uE26B", Theme.AccentIndigo, Theme.AccentIndigoSoft,
@@ -349,7 +349,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         var visitors = store.VisitorsByHour?.Select(v => (double)v).ToList();
         var chart = new ColumnChartView(150);
         var peak = hours.Count > 0 ? hours.Max() : 0;
-        chart.SetData(points, visitors, max: peak > 0 ? peak.ToString() : null);
+        chart.SetData(points, visitors, maxText: peak > 0 ? peak.ToString() : null);
 
         var stack = new VerticalStackLayout { Spacing = 8 };
         stack.Children.Add(UI.TitleWithIcon("\uE8B5", Theme.AccentAmber, Theme.AccentAmberSoft,

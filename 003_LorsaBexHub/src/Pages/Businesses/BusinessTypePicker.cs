@@ -74,7 +74,7 @@ public sealed class BusinessTypePicker : ContentView
         };
 
         var stack = new VerticalStackLayout { Spacing = 6 };
-        stack.Children.Add(new IconChip(kind.Glyph, kind.Strong, kind.Soft, size: 40, fontSize: 20));
+        stack.Children.Add(new IconChip(kind.Glyph, kind.Strong, kind.Soft, size: 40, iconSize: 20));
         stack.Children.Add(new Label
         {
             Text = kind.TitleRu,

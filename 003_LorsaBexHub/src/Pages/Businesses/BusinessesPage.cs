@@ -31,7 +31,7 @@ public sealed class BusinessesPage : HubSectionPage
     protected override async Task LoadAsync(bool useCacheFirst)
     {
         BeginRestyledSection("Все ваши компании и их подключения");
-        await LoadEndpointWithSkeletonAsync<List<BusinessDto>>("/api/hub/businesses", CacheKey, Render, useCacheFirst);
+        await LoadEndpointWithSkeletonAsync<List<BusinessDto>>("/api/hub/businesses", CacheKey, Render, useCacheFirst, 4);
     }
 
     private void Render(List<BusinessDto> businesses)
@@ -49,7 +49,7 @@ public sealed class BusinessesPage : HubSectionPage
             body.Children.Add(new EmptyStateView(
                 "\uea12",
                 "Нет бизнесов. Добавьте первый — аптеку, магазин, кафе или что-то ещё.",
-                accent: Theme.AccentIndigo,
+                accentStrong: Theme.AccentIndigo,
                 accentSoft: Theme.AccentIndigoSoft));
             return;
         }
@@ -114,7 +114,7 @@ public sealed class BusinessesPage : HubSectionPage
             // The sheet stays open until the submit handler sets this result, so a failed save
             // leaves the form editable with its error shown.
             var completion = new TaskCompletionSource<bool>();
-            var nameEntry = UI.Entry("Название бизнеса");
+            var nameEntry = UI.Entry("Название бизнеса", string.Empty);
             var picker = new BusinessTypePicker();
 
             var errorLabel = UI.Muted(string.Empty);
@@ -143,7 +143,7 @@ public sealed class BusinessesPage : HubSectionPage
                     submit.IsEnabled = false;
                     using var response = await api.PostAsJsonRawAsync(
                         "/api/hub/businesses",
-                        new SaveBusinessRequest(name, picker.Selected, null));
+                        new CreateBusinessRequest(name, picker.Selected, null));
                     if (!response.IsSuccessStatusCode)
                     {
                         var error = await Formats.ReadErrorAsync(response, "Не удалось добавить бизнес.");
@@ -199,7 +199,7 @@ public sealed class BusinessesPage : HubSectionPage
 
             void Entry(string action, string title, string subtitle, string glyph, Color strong, Color soft) =>
                 rows.Add(new ListRow(title, subtitle, null, null, null, null, true, () => completion.TrySetResult(action),
-                    new IconChip(glyph, strong, soft, size: 40, fontSize: 20)));
+                    new IconChip(glyph, strong, soft, size: 40, iconSize: 20)));
 
             Entry("analytics", "Аналитика", "Выручка, часы пик и топ товаров", "\uf092", Theme.AccentIndigo, Theme.AccentIndigoSoft);
             Entry("staff", "Сотрудники", "Команда и зарплаты", "\ue7ef", Theme.AccentSky, Theme.AccentSkySoft);
@@ -333,7 +333,7 @@ public sealed class BusinessStaffPage : HubSectionPage
         BeginRestyledSection("Сотрудники и зарплаты");
         // The cache key includes the business id so staff of one business never renders under
         // another.
-        await LoadEndpointWithSkeletonAsync<StaffResponse>($"/api/hub/businesses/{businessId}/staff", $"hub_staff_{businessId}", Render, useCacheFirst);
+        await LoadEndpointWithSkeletonAsync<StaffResponse>($"/api/hub/businesses/{businessId}/staff", $"hub_staff_{businessId}", Render, useCacheFirst, 4);
     }
 
     private void Render(StaffResponse data)
@@ -345,8 +345,8 @@ public sealed class BusinessStaffPage : HubSectionPage
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
             ColumnSpacing = 10,
         };
-        metrics.Add(new MetricTile("Активных", data.TotalActive.ToString(), glyph: "\ue7ef", accent: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
-        metrics.Add(new MetricTile("Фонд оплаты", Formats.MoneyText(data.TotalMonthlyPayroll), glyph: "\uef63", accent: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 1, 0);
+        metrics.Add(new MetricTile("Активных", data.TotalActive.ToString(), glyph: "\ue7ef", accentStrong: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
+        metrics.Add(new MetricTile("Фонд оплаты", Formats.MoneyText(data.TotalMonthlyPayroll), glyph: "\uef63", accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 1, 0);
         body.Children.Add(metrics);
 
         // Keep only this business's members; a single-business response is taken whole even when
@@ -367,7 +367,7 @@ public sealed class BusinessStaffPage : HubSectionPage
             body.Children.Add(new EmptyStateView(
                 "\ue7ef",
                 "Пока нет сотрудников. Подключите IXROTO — команда появится автоматически.",
-                accent: Theme.AccentSky,
+                accentStrong: Theme.AccentSky,
                 accentSoft: Theme.AccentSkySoft));
             return;
         }

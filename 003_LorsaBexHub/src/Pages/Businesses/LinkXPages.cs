@@ -1,10 +1,6 @@
 using Microsoft.Maui.Graphics;
 using System.Net.Http.Json;
 using Microsoft.Maui.Controls.Shapes;
-using LorsaBex.Hub.Models;
-using LorsaBex.Hub.Services;
-using LorsaBex.Hub.Pages.Common;
-using LorsaBex.Models;
 
 namespace LorsaBex.Hub.Pages.Businesses;
 
@@ -25,9 +21,9 @@ public sealed class LinkIxrotoPage : ContentPage
         Title = "Подключение IXROTO";
         BackgroundColor = Theme.Background;
 
-        var email = UI.Entry("E-mail владельца IXROTO");
+        var email = UI.Entry("E-mail владельца IXROTO", string.Empty);
         email.Keyboard = Keyboard.Email;
-        var password = UI.Entry("Пароль IXROTO", password: true);
+        var password = UI.Entry("Пароль IXROTO", string.Empty, isPassword: true);
         statusLabel = UI.Muted("");
         // Toggles password visibility. The glyph swaps so the icon always matches the current
         // IsPassword state.
@@ -176,8 +172,8 @@ public sealed class LinkPlumberPage : ContentPage
         BackgroundColor = Theme.Background;
 
         // Unlike the IXROTO page, no e-mail keyboard is set, since PLUMBER uses a plain login.
-        var login = UI.Entry("Логин владельца PLUMBER");
-        var password = UI.Entry("Пароль PLUMBER", password: true);
+        var login = UI.Entry("Логин владельца PLUMBER", string.Empty);
+        var password = UI.Entry("Пароль PLUMBER", string.Empty, isPassword: true);
         statusLabel = UI.Muted("");
         var eye = UI.IconButton("\uE8F4", Theme.TextPlaceholder, Colors.Transparent, 40, 22);
         eye.Clicked += (_, _) => { password.IsPassword = !password.IsPassword; eye.Text = password.IsPassword ? "\uE8F4" : "\uE8F5"; };

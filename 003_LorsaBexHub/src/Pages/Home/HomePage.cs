@@ -22,7 +22,7 @@ namespace LorsaBex.Hub.Pages.Home
             body.Children.Clear();
             // Shapka so‘rovdan oldin — endpoint sekin bo‘lsa ham yuzi ko‘rinadi.
             RenderHeader(null);
-            await LoadEndpointWithSkeletonAsync(
+            await LoadEndpointWithSkeletonAsync<PortfolioSummaryResponse>(
                 $"/api/hub/portfolio/summary?days={HubState.PeriodDays()}",
                 $"hub_portfolio_{HubState.Period}",
                 Render,
@@ -165,7 +165,7 @@ namespace LorsaBex.Hub.Pages.Home
                 col.Children.Add(new ProgressBar { Progress = (double)day / required, ProgressColor = Theme.AccentAmber });
             }
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 12 };
-            grid.Add(new IconChip("\uE8B5", Theme.AccentAmber, Colors.White, 40, glyphSize: 20), 0, 0);
+            grid.Add(new IconChip("\uE8B5", Theme.AccentAmber, Colors.White, 40, iconSize: 20), 0, 0);
             grid.Add(col, 1, 0);
             return new Border
             {

@@ -1,6 +1,4 @@
 using Microsoft.Maui.Controls.Shapes;
-using LorsaBex.Maui.Services;
-using LorsaBex.Maui.UI;
 
 namespace LorsaBex.Hub.Pages.More;
 
@@ -42,21 +40,21 @@ public sealed class MorePage : ContentPage
         ListRow settingsRow = new(
             "Настройки",
             "Обновления, язык и пароль",
-            IconChip: new IconChip("\uE8B8", Theme.AccentSky, Theme.AccentSkySoft, 44),
-            OnTap: () => Shell.Current.GoToAsync("settings"));
+            leading: new IconChip("\uE8B8", Theme.AccentSky, Theme.AccentSkySoft, 44),
+            onTap: () => Shell.Current.GoToAsync("settings"));
 
         ListRow updatesRow = new(
             "Обновления",
             "Версия приложения и установка",
-            Badge: updatesBadgeHost,
-            IconChip: new IconChip("\uE5D5", Theme.AccentEmerald, Theme.AccentEmeraldSoft, 44),
-            OnTap: () => Shell.Current.GoToAsync("settings"));
+            trailingView: updatesBadgeHost,
+            leading: new IconChip("\uE5D5", Theme.AccentEmerald, Theme.AccentEmeraldSoft, 44),
+            onTap: () => Shell.Current.GoToAsync("settings"));
 
         ListRow logoutRow = new(
             "Выйти",
             "Выход из аккаунта на этом устройстве",
-            IconChip: new IconChip("\uE9BA", Theme.AccentRose, Theme.AccentRoseSoft, 44),
-            OnTap: () => LogoutAsync());
+            leading: new IconChip("\uE9BA", Theme.AccentRose, Theme.AccentRoseSoft, 44),
+            onTap: () => LogoutAsync());
 
         VerticalStackLayout list = new() { Spacing = 4, Children = { settingsRow, updatesRow } };
         Border listCard = UI.Card(list);

@@ -23,7 +23,7 @@ public sealed class SettingsPage : ContentPage
         BackgroundColor = Theme.Background;
         statusLabel = UI.Muted("Готово.");
 
-        var root = new Grid { RowDefinitions = new RowDefinitions { new(GridLength.Star), new(GridLength.Auto) } };
+        var root = new Grid { RowDefinitions = new RowDefinitionCollection { new(GridLength.Star), new(GridLength.Auto) } };
         root.Add(new ScrollView
         {
             Content = new VerticalStackLayout
@@ -242,9 +242,9 @@ public sealed class SettingsPage : ContentPage
             // The sheet awaits this source; it is completed only after the server accepts the
             // change, so failed attempts keep the sheet open for another try.
             var completion = new TaskCompletionSource<bool>();
-            var currentEntry = UI.Entry("Текущий пароль", password: true);
-            var newEntry = UI.Entry($"Новый пароль (мин. {minimumLength} символов)", password: true);
-            var repeatEntry = UI.Entry("Повторите новый пароль", password: true);
+            var currentEntry = UI.Entry("Текущий пароль", string.Empty, isPassword: true);
+            var newEntry = UI.Entry($"Новый пароль (мин. {minimumLength} символов)", string.Empty, isPassword: true);
+            var repeatEntry = UI.Entry("Повторите новый пароль", string.Empty, isPassword: true);
             var errorLabel = UI.Muted(string.Empty);
             errorLabel.TextColor = Theme.Danger;
             var submit = UI.PrimaryButton("Сменить пароль");
