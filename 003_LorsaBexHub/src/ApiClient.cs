@@ -7,8 +7,8 @@ namespace LorsaBex.Hub;
 
 /// <summary>
 /// HTTP access to the hub API at SessionState.ApiUrl. The Raw methods return the response as it
-/// came, for the caller to read. A 401 on any request that carried the owner's token goes to
-/// SessionExpiry.OnUnauthorized.
+/// came, for the caller to read. A 401 on a request that carried the owner's token (a link call
+/// aside) goes to SessionExpiry.OnUnauthorized.
 /// </summary>
 public sealed class ApiClient
 {
@@ -57,7 +57,10 @@ public sealed class ApiClient
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var response = await base.SendAsync(request, cancellationToken);
-            if (response.StatusCode == HttpStatusCode.Unauthorized && request.Headers.Authorization is not null)
+            // On a link call a 401 refuses the source account's login (the link pages say so), not
+            // the owner's session.
+            if (response.StatusCode == HttpStatusCode.Unauthorized && request.Headers.Authorization is not null
+                && request.RequestUri?.AbsolutePath.Contains("/link/") != true)
             {
                 SessionExpiry.OnUnauthorized();
             }
