@@ -1,8 +1,10 @@
 // Android host stand-in: what the phone's system gives the app through MAUI Essentials —
 // Preferences and SecureStorage (kept as JSON files in the host's data folder, SecureStorage
 // without the Keystore encryption), Connectivity (Internet, switched by the `offline`/`online`
-// commands), AppInfo (package name and version), Launcher (prints what the app asks the system to
-// open) and FileSystem (app data and cache folders under the data folder).
+// commands; offline, the app's HTTP requests fail as with no network), AppInfo (package name and
+// version), Launcher (prints what the app asks the system to open) and FileSystem (app data and
+// cache folders under the data folder).
+using System.Net;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -110,6 +112,15 @@ public sealed class HostConnectivity : IConnectivity
     }
 }
 
+/// <summary>The app's HTTP route (HttpClient.DefaultProxy): offline, every request goes to a closed port and fails.</summary>
+sealed class HostNetworkRoute(HostConnectivity connectivity) : IWebProxy
+{
+    static readonly Uri Nowhere = new("http://127.0.0.1:9");
+    public ICredentials? Credentials { get; set; }
+    public Uri GetProxy(Uri destination) => Nowhere;
+    public bool IsBypassed(Uri host) => connectivity.NetworkAccess == NetworkAccess.Internet;
+}
+
 public sealed class HostAppInfo(string packageName, string name, string version) : IAppInfo
 {
     public string PackageName => packageName;
@@ -204,6 +215,7 @@ public sealed class HostEssentials
         SetStatic(typeof(Microsoft.Maui.ApplicationModel.AppInfo), "SetCurrent", AppInfo);
         SetStatic(typeof(Microsoft.Maui.ApplicationModel.Launcher), "SetDefault", Launcher);
         SetStatic(typeof(Microsoft.Maui.Storage.FileSystem), "SetCurrent", FileSystem);
+        HttpClient.DefaultProxy = new HostNetworkRoute(Connectivity);
         SetStatic(typeof(MainThread), "SetCustomImplementation",
             new Func<bool>(() => loop.IsOnLoop), new Action<Action>(a => loop.Enqueue(a)));
     }

@@ -11,6 +11,8 @@ public sealed class HostOptions
     public string Version { get; set; } = "1.0.0";
     public string? PackageName { get; set; }
     public string? ApiUrl { get; set; }
+    /// <summary>Package names installed on the device besides the app (Android's package manager).</summary>
+    public List<string> Installed { get; } = [];
     /// <summary>How long the main thread must stay idle before the screen is shown.</summary>
     public int QuietMs { get; set; } = 300;
     /// <summary>The longest a command waits for the app to settle.</summary>
@@ -28,9 +30,10 @@ public sealed class HostOptions
                 case "--version": o.Version = Next(); break;
                 case "--package": o.PackageName = Next(); break;
                 case "--api": o.ApiUrl = Next(); break;
+                case "--installed": o.Installed.AddRange(Next().Split(',', StringSplitOptions.RemoveEmptyEntries)); break;
                 case "--quiet-ms": o.QuietMs = int.Parse(Next()); break;
                 case "--max-wait-ms": o.MaxWaitMs = int.Parse(Next()); break;
-                default: throw new ArgumentException($"unknown option {args[i]}; options: --data-dir DIR --version V --package ID --api URL --quiet-ms N --max-wait-ms N");
+                default: throw new ArgumentException($"unknown option {args[i]}; options: --data-dir DIR --version V --package ID --api URL --installed PKG[,PKG] --quiet-ms N --max-wait-ms N");
             }
         }
         return o;
@@ -52,6 +55,8 @@ public static class HostRunner
         var essentials = HostEssentials.Create(options.DataDir, options.Version,
             options.PackageName ?? "lorsabex.hub", appName);
         var platform = HostPlatform.Install(essentials);
+        lock (Android.Content.PM.PackageManager.InstalledPackages)
+            Android.Content.PM.PackageManager.InstalledPackages.AddRange(options.Installed);
         platform.Loop.Unhandled = e => HostOutput.Line($"[app] unhandled exception: {e}");
         HostOutput.Line($"[system] data {essentials.DataDir}, version {options.Version}, " +
             $"MELVIVIK_HUB_API_URL={Environment.GetEnvironmentVariable("MELVIVIK_HUB_API_URL") ?? "(unset)"}");
@@ -71,6 +76,7 @@ public static class HostRunner
         long lastWork = 0, commandAt = 0, waitUntil = 0;
         bool dirty = true, mustPrint = true;
         string? printed = null;
+        var started = 0;
         while (true)
         {
             if (platform.Loop.RunOne(TimeSpan.FromMilliseconds(20), out var tick))
@@ -84,6 +90,10 @@ public static class HostRunner
             var settled = (platform.Loop.PendingOperations == 0 || platform.Dialog != null) && now - lastWork >= options.QuietMs;
             if ((!settled && now - commandAt < options.MaxWaitMs) || now < waitUntil)
                 continue;
+            // What the app asked the system to start (Context.StartActivity) since the last look.
+            lock (Android.Content.Context.StartedActivities)
+                for (; started < Android.Content.Context.StartedActivities.Count; started++)
+                    HostOutput.Line($"[system] start {Android.Content.Context.StartedActivities[started].Package} ({Android.Content.Context.StartedActivities[started].Flags})");
             if (dirty || mustPrint)
             {
                 var text = screen.Render();
