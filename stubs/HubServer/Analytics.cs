@@ -1,3 +1,4 @@
+// Hub server stand-in (stubs/HubServer): its computed answers.
 namespace HubServer;
 
 // Answers computed from the state and the data files: sales are generated per store and day from the
@@ -87,18 +88,18 @@ public sealed class Analytics(HubData data, DateTimeOffset now)
         var error = account is null ? "Аккаунт источника не найден."
             : account.Suspended ? "Аккаунт источника приостановлен."
             : null;
-        return new("Active", account?.BusinessName, link.LinkedAtUtc,
+        // The owner changed the source account's password since linking: the link needs a new sign-in.
+        var status = account is not null && account.Password != link.Password ? "TokenExpired" : "Active";
+        return new(status, account?.BusinessName, link.LinkedAtUtc,
             account is null ? null : now.AddMinutes(-account.LastAnswerMinutesAgo), error);
     }
 
-    /// <summary>Trialing from the link on, Expired where the source account is suspended; the data may set another status.</summary>
+    /// <summary>Only what the source account's data sets (none by default); a Trialing one ends trialDays after linking.</summary>
     public SubscriptionOut? Subscription(SourceView view)
     {
-        if (view.Link is null || view.Account is null) return null;
-        var status = view.Account.SubscriptionStatus ?? (view.Account.Suspended ? "Expired" : "Trialing");
-        var plan = view.Account.PlanName ?? (status == "Trialing" ? "Пробный период" : null);
+        if (view.Link is null || view.Account?.SubscriptionStatus is not { } status) return null;
         DateTimeOffset? ends = status == "Trialing" ? view.Link.LinkedAtUtc.AddDays(src.TrialDays) : null;
-        return new(view.Business.Id, view.Business.Name, status, plan, ends);
+        return new(view.Business.Id, view.Business.Name, status, view.Account.PlanName, ends);
     }
 
     // ---------- sales ----------

@@ -1,3 +1,4 @@
+// Hub server stand-in (stubs/HubServer): the records of its data files.
 using System.Text.Json;
 
 namespace HubServer;
@@ -22,7 +23,7 @@ public sealed record SeedAccount(string OwnerName, string Email, string Password
 /// <summary>
 /// One account in a source application. IXROTO accounts are found by Email, PLUMBER ones by UserName.
 /// HistoryDays is how many days (up to today) the source holds; LastAnswerMinutesAgo is when it last
-/// answered the hub. SubscriptionStatus / PlanName override the computed subscription.
+/// answered the hub. SubscriptionStatus / PlanName are its subscription; without them it has none.
 /// </summary>
 public sealed record SourceAccount(
     string? Email,

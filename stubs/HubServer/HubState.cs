@@ -1,3 +1,4 @@
+// Hub server stand-in (stubs/HubServer): its in-memory state.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -18,8 +19,8 @@ public sealed class Account
     public bool Seeded { get; init; }
 }
 
-/// <summary>A link to a source account, by its login (IXROTO e-mail or PLUMBER user name).</summary>
-public sealed record SourceLink(string Kind, string Login, DateTimeOffset LinkedAtUtc);
+/// <summary>A link to a source account, by its login (IXROTO e-mail or PLUMBER user name) and the password it was made with.</summary>
+public sealed record SourceLink(string Kind, string Login, DateTimeOffset LinkedAtUtc, string Password);
 
 public sealed class Business
 {

@@ -141,7 +141,7 @@ IResult Link(HttpRequest request, Guid id, string kind, string? login, string? p
     if (source.Unavailable) return Error(503, "source_unavailable");
     if (source.Password != password) return Error(401, "invalid_credentials");
     if (source.Suspended) return Error(403, "suspended");
-    var link = new SourceLink(kind, source.Login, DateTimeOffset.UtcNow);
+    var link = new SourceLink(kind, source.Login, DateTimeOffset.UtcNow, source.Password);
     state.Update(() => { if (kind == "ixroto") business.Ixroto = link; else business.Plumber = link; });
     return Results.Ok(new Analytics(data, DateTimeOffset.UtcNow).ToDto(business));
 }

@@ -1,3 +1,4 @@
+// Hub server stand-in (stubs/HubServer): its signed release packages.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;

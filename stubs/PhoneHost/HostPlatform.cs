@@ -2,7 +2,7 @@
 // services are installed, the app's window is created through IApplication.CreateWindow with a
 // window context, and the window's lifecycle (Created → App.OnStart, Activated) is raised. Pages
 // shown in the window are made "platform enabled" and get their appearing events, as the platform
-// views would do. Alerts, action sheets and prompts become a text dialog (see HostDialog).
+// views would do. Alerts become a text dialog (see HostDialog).
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
@@ -29,7 +29,7 @@ public sealed class HostPlatform
     public HostEssentials Essentials { get; }
     public Window? Window { get; private set; }
     public IMauiContext? WindowContext { get; private set; }
-    /// <summary>The alert, action sheet or prompt the app is waiting on, if any.</summary>
+    /// <summary>The alert the app is waiting on, if any.</summary>
     public HostDialog? Dialog { get; set; }
 
     /// <summary>
@@ -92,8 +92,6 @@ public sealed class HostPlatform
             {
                 Shell shell => CurrentShellPage(shell),
                 NavigationPage nav => nav.CurrentPage,
-                FlyoutPage flyout => flyout.Detail,
-                TabbedPage tabs => tabs.CurrentPage,
                 _ => null,
             };
         }
@@ -147,62 +145,35 @@ public sealed class HostPlatform
         var buttons = new List<(string, object?)>();
         if (a.Accept != null) buttons.Add((a.Accept, true));
         if (a.Cancel != null) buttons.Add((a.Cancel, false));
-        return Show<bool>(new HostDialog("Alert", a.Title, a.Message, buttons, false, null, false));
-    }
-
-    internal Task<string?> ActionSheet(Page page, ActionSheetArguments a)
-    {
-        var buttons = a.Buttons.Select(b => (b, (object?)b)).ToList();
-        if (a.Destruction != null) buttons.Insert(0, (a.Destruction, a.Destruction));
-        if (a.Cancel != null) buttons.Add((a.Cancel, a.Cancel));
-        return Show<string?>(new HostDialog("ActionSheet", a.Title, null, buttons, a.Cancel, null, null));
-    }
-
-    internal Task<string?> Prompt(Page page, PromptArguments a)
-    {
-        var dialog = new HostDialog("Prompt", a.Title, a.Message,
-            [(a.Accept, HostDialog.FieldValue), (a.Cancel, null)], null, a.Placeholder, null)
-        { Field = a.InitialValue ?? string.Empty };
-        return Show<string?>(dialog);
-    }
-
-    Task<T> Show<T>(HostDialog dialog)
-    {
-        var done = new TaskCompletionSource<T>();
-        dialog.Completed = result =>
+        var done = new TaskCompletionSource<bool>();
+        Dialog = new HostDialog("Alert", a.Title, a.Message, buttons, false)
         {
-            Dialog = null;
-            done.TrySetResult((T)(result is HostDialog d ? d.Field : result)!);
+            Completed = result =>
+            {
+                Dialog = null;
+                done.TrySetResult((bool)result!);
+            },
         };
-        Dialog = dialog;
         return done.Task;
     }
 }
 
 /// <summary>A modal system dialog: its buttons are tapped by number or text, Back cancels it.</summary>
 public sealed class HostDialog(string kind, string? title, string? message,
-    List<(string Text, object? Result)> buttons, object? cancelResult, string? placeholder, object? fallback)
+    List<(string Text, object? Result)> buttons, object? cancelResult)
 {
-    /// <summary>Marks the button whose result is the prompt's field.</summary>
-    public static readonly object FieldValue = new();
-
     public string Kind => kind;
     public string? Title => title;
     public string? Message => message;
     public IReadOnlyList<(string Text, object? Result)> Buttons => buttons;
-    /// <summary>A prompt's text field (null placeholder means there is none).</summary>
-    public string? Placeholder => placeholder;
-    public bool HasField => kind == "Prompt";
-    public string Field { get; set; } = string.Empty;
     internal Action<object?>? Completed { get; set; }
 
-    public void Choose(int index) =>
-        Completed?.Invoke(buttons[index].Result == FieldValue ? this : buttons[index].Result);
+    public void Choose(int index) => Completed?.Invoke(buttons[index].Result);
 
-    public void Cancel() => Completed?.Invoke(cancelResult ?? fallback);
+    public void Cancel() => Completed?.Invoke(cancelResult);
 }
 
-/// <summary>The window's services: the app's, plus the Display* delegates the alert manager looks up.</summary>
+/// <summary>The window's services: the app's, plus the DisplayAlert delegate the alert manager looks up.</summary>
 sealed class HostServices(IServiceProvider inner, HostPlatform platform) : IServiceProvider, IKeyedServiceProvider
 {
     public object? GetService(Type serviceType) => inner.GetService(serviceType);
@@ -210,8 +181,6 @@ sealed class HostServices(IServiceProvider inner, HostPlatform platform) : IServ
     public object? GetKeyedService(Type serviceType, object? serviceKey) => serviceKey switch
     {
         "Microsoft.Maui.Controls.DisplayAlert" => new Func<Page, AlertArguments, Task<bool>>(platform.Alert),
-        "Microsoft.Maui.Controls.DisplayActionSheet" => new Func<Page, ActionSheetArguments, Task<string?>>(platform.ActionSheet),
-        "Microsoft.Maui.Controls.DisplayPrompt" => new Func<Page, PromptArguments, Task<string?>>(platform.Prompt),
         _ => (inner as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey),
     };
 

@@ -1,6 +1,6 @@
 // Android host stand-in: the phone's screen and touch. The page on screen is printed as plain text
-// (its visible texts, fields, buttons, tappable views, switches, pickers, Shell tabs, and any open
-// dialog), interactive elements are numbered, and text commands tap, type and go back.
+// (its visible texts, fields, buttons, tappable views, Shell tabs, and any open alert), interactive
+// elements are numbered, and text commands tap, type and go back.
 using System.Reflection;
 using System.Text;
 
@@ -41,7 +41,6 @@ public sealed class HostScreen(HostPlatform platform)
             targets.Clear();
             sb.Append($"--- {dialog.Kind}: {dialog.Title} ---\n");
             if (!string.IsNullOrEmpty(dialog.Message)) sb.Append(dialog.Message).Append('\n');
-            if (dialog.HasField) sb.Append($"[0] Field \"{dialog.Placeholder}\": {dialog.Field}\n");
             for (var i = 0; i < dialog.Buttons.Count; i++)
                 sb.Append($"[{i + 1}] {dialog.Buttons[i].Text}\n");
         }
@@ -58,25 +57,12 @@ public sealed class HostScreen(HostPlatform platform)
             case Label label when !inTappable:
                 if (Visible(LabelText(label)) is { Length: > 0 } text) sb.Append(text).Append('\n');
                 return;
-            case Entry or Editor or SearchBar:
-                var input = (InputView)element;
-                var value = input is Entry { IsPassword: true } ? new string('•', input.Text?.Length ?? 0) : input.Text;
+            case Entry input:
+                var value = input.IsPassword ? new string('•', input.Text?.Length ?? 0) : input.Text;
                 Add(sb, element, $"{element.GetType().Name} \"{input.Placeholder}\": {value}");
                 return;
             case Button button:
                 Add(sb, element, $"Button: {IconText(button.Text)}{(button.IsEnabled ? "" : " (disabled)")}");
-                return;
-            case ImageButton:
-                Add(sb, element, "ImageButton");
-                return;
-            case Switch sw:
-                Add(sb, element, $"Switch: {(sw.IsToggled ? "on" : "off")}");
-                return;
-            case CheckBox box:
-                Add(sb, element, $"CheckBox: {(box.IsChecked ? "checked" : "unchecked")}");
-                return;
-            case Picker picker:
-                Add(sb, element, $"Picker \"{picker.Title}\": {picker.SelectedItem} ({string.Join(" | ", picker.Items)})");
                 return;
             case ActivityIndicator { IsRunning: true }:
                 sb.Append("(loading…)\n");
@@ -202,12 +188,6 @@ public sealed class HostScreen(HostPlatform platform)
                 button.Released();
                 button.Clicked();
                 break;
-            case Switch sw:
-                sw.IsToggled = !sw.IsToggled;
-                break;
-            case CheckBox box:
-                box.IsChecked = !box.IsChecked;
-                break;
             case RefreshView refresh:
                 refresh.IsRefreshing = true;
                 break;
@@ -223,18 +203,10 @@ public sealed class HostScreen(HostPlatform platform)
 
     void Type(string what, string text)
     {
-        if (platform.Dialog is { HasField: true } dialog && what == "0")
-        {
-            dialog.Field = text;
-            return;
-        }
         switch (Find(what))
         {
             case InputView input:
                 input.Text = text;
-                break;
-            case Picker picker:
-                picker.SelectedIndex = int.TryParse(text, out var i) ? i - 1 : picker.Items.IndexOf(text);
                 break;
             case { } other:
                 Fail($"cannot type into {other.GetType().Name}");

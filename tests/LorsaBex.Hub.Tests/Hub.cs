@@ -51,7 +51,7 @@ public static class Hub
         var path = Path.Combine(server.DataDir, file);
         var saved = File.ReadAllText(path);
         File.WriteAllText(path, "{ broken");
-        return new Restore(() => File.WriteAllText(path, saved));
+        return new HubServerProcess.Restore(() => File.WriteAllText(path, saved));
     }
 
     /// <summary>Replaces a data file (e.g. releases.json) until disposed.</summary>
@@ -60,11 +60,6 @@ public static class Hub
         var path = Path.Combine(server.DataDir, file);
         var saved = File.ReadAllText(path);
         File.WriteAllText(path, content);
-        return new Restore(() => File.WriteAllText(path, saved));
-    }
-
-    sealed class Restore(Action undo) : IDisposable
-    {
-        public void Dispose() => undo();
+        return new HubServerProcess.Restore(() => File.WriteAllText(path, saved));
     }
 }

@@ -159,6 +159,7 @@ public sealed class JobTests(HubServerProcess server)
         var owner = Hub.NewOwner(server);
         Hub.AddBusiness(server, owner, "Шифо", "Pharmacy", "ixroto", "owner@shifo.example", "Shifo-2025!");
         lock (PackageManager.InstalledPackages) PackageManager.InstalledPackages.Add("store.melvivik.ixroto");
+        using var trial = server.SetSource("owner@shifo.example", ("subscriptionStatus", "Trialing"), ("planName", "Пробный период"));
         try
         {
             using var phone = new Phone(server.BaseUrl).SignIn(owner);

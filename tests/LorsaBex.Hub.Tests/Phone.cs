@@ -71,8 +71,16 @@ public sealed class Phone : IDisposable
         return Render();
     }
 
-    /// <summary>Runs the main thread until the screen shows every text; fails with the screen after maxMs.</summary>
-    public string WaitFor(params string[] texts) => WaitUntil(s => texts.All(s.Contains), string.Join(" + ", texts));
+    /// <summary>
+    /// Runs the main thread until the screen shows every text (fails with the screen after maxMs),
+    /// then until the app settles, so that a page still reloading (as on appearing) has rendered
+    /// before the next command acts; gives the settled screen.
+    /// </summary>
+    public string WaitFor(params string[] texts)
+    {
+        WaitUntil(s => texts.All(s.Contains), string.Join(" + ", texts));
+        return Settle();
+    }
 
     public string WaitUntil(Func<string, bool> done, string what, int maxMs = 20000)
     {

@@ -71,6 +71,21 @@ public sealed class RuleTests(HubServerProcess server)
     }
 
     [Fact]
+    public void Link_AfterSourcePasswordChange_NeedsSignIn_RelinkRestoresIt()
+    {
+        var owner = Hub.NewOwner(server);
+        Hub.AddBusiness(server, owner, "Маркет", "Retail", "plumber", "sitora", "Sitora-2025!");
+        using var changed = server.SetSource("sitora", ("password", "Sitora-2026!"));
+        using var phone = new Phone(server.BaseUrl).SignIn(owner);
+        phone.Do("tab Бизнесы", "Маркет · Магазин · Требуется вход");
+        phone.Do("tap Маркет", "Переподключить PLUMBER");
+        phone.Do("tap Переподключить PLUMBER", "=== LinkPlumberPage");
+        phone.Do("type Логин sitora");
+        phone.Do("type Пароль Sitora-2026!");
+        phone.Do("tap Подключить", "=== BusinessesPage", "Маркет · Магазин · PLUMBER подключён");
+    }
+
+    [Fact]
     public void UpdateArea_UpToDate_CheckFails_RetryDownloadsAndInstalls()
     {
         const string Releases = """{ "hub": { "hub-android": { "version": "VERSION", "notes": "Новое", "publishedDaysAgo": 0 } }, "launcher": {} }""";

@@ -7,7 +7,9 @@ namespace LorsaBex.Hub.WinUI.Tests;
 [Collection("hub server")]
 public sealed class HubApiTests
 {
-    public HubApiTests(HubServerProcess server) => TestEnvironment.Reset(server);
+    readonly HubServerProcess server;
+
+    public HubApiTests(HubServerProcess server) => TestEnvironment.Reset(this.server = server);
 
     /// <summary>Sign-in as Login_Click and ApplySession do it: the token opens the owner's businesses.</summary>
     [Fact]
@@ -89,8 +91,12 @@ public sealed class HubApiTests
                 Assert.Equal(30, (await api.GetAsync<AdvisorInsightsResponse>("/api/hub/advisor/insights")).WindowDays);
                 break;
             case HubNav.Apps:
-                var catalog = await api.GetAsync<List<CatalogItemDto>>("/api/hub/catalog");
-                Assert.Equal(business.Id, catalog.Single(a => a.Code == "ixroto").Subscription?.BusinessId);
+                Assert.Null((await api.GetAsync<List<CatalogItemDto>>("/api/hub/catalog")).Single(a => a.Code == "ixroto").Subscription);
+                using (server.SetSource("owner@shifo.example", ("subscriptionStatus", "Active")))
+                {
+                    var catalog = await api.GetAsync<List<CatalogItemDto>>("/api/hub/catalog");
+                    Assert.Equal(business.Id, catalog.Single(a => a.Code == "ixroto").Subscription?.BusinessId);
+                }
                 break;
             case HubNav.Settings:
                 Assert.Equal(email, (await api.GetAsync<HubProfileDto>("/api/hub/profile")).Email);

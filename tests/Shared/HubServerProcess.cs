@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace LorsaBex.Hub.Tests;
 
@@ -89,6 +91,24 @@ public sealed class HubServerProcess : IDisposable
     }
 
     public string Output { get { lock (output) return output.ToString(); } }
+
+    /// <summary>Sets fields of one IXROTO or PLUMBER account (by login) in this server's sources.json until disposed.</summary>
+    public IDisposable SetSource(string login, params (string Field, string Value)[] fields)
+    {
+        var path = Path.Combine(DataDir, "sources.json");
+        var saved = File.ReadAllText(path);
+        var root = JsonNode.Parse(saved, documentOptions: new() { CommentHandling = JsonCommentHandling.Skip })!;
+        var account = root["ixroto"]!.AsArray().Concat(root["plumber"]!.AsArray())
+            .Single(a => (string?)(a!["email"] ?? a["userName"]) == login)!;
+        foreach (var (field, value) in fields) account[field] = value;
+        File.WriteAllText(path, root.ToJsonString());
+        return new Restore(() => File.WriteAllText(path, saved));
+    }
+
+    public sealed class Restore(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
 
     public void Dispose()
     {
