@@ -158,8 +158,8 @@ public sealed class JobTests(HubServerProcess server)
     {
         var owner = Hub.NewOwner(server);
         Hub.AddBusiness(server, owner, "Шифо", "Pharmacy", "ixroto", "owner@shifo.example", "Shifo-2025!");
-        lock (PackageManager.InstalledPackages) PackageManager.InstalledPackages.Add("store.melvivik.ixroto");
         using var trial = server.SetSource("owner@shifo.example", ("subscriptionStatus", "Trialing"), ("planName", "Пробный период"));
+        lock (PackageManager.InstalledPackages) PackageManager.InstalledPackages.Add("store.melvivik.ixroto");
         try
         {
             using var phone = new Phone(server.BaseUrl).SignIn(owner);
