@@ -203,11 +203,12 @@ public sealed partial class MainWindow : Window
         portfolioStatus.Foreground = MelvivikHubUi.Res("HubMutedTextBrush");
         portfolioStatus.Text = "Загружаем портфель…";
 
+        var days = portfolioDays;
         try
         {
             // The request cannot be cancelled, so switching the period does not abort a load
-            // already running.
-            var data = await api.GetAsync<PortfolioSummaryDto>($"/api/hub/portfolio/summary?days={portfolioDays}", CancellationToken.None);
+            // already running; the finally loads the new period once it ends.
+            var data = await api.GetAsync<PortfolioSummaryDto>($"/api/hub/portfolio/summary?days={days}", CancellationToken.None);
             // Stored before rendering, so a later SetPortfolioPeriod call with the same period
             // finds data and skips the request.
             portfolioData = data;
@@ -216,7 +217,8 @@ public sealed partial class MainWindow : Window
         catch (Exception ex)
         {
             // On failure the previous content stays in place and only the status line turns into
-            // the error.
+            // the error; no data is held, so picking the same period again retries.
+            portfolioData = null;
             portfolioStatus.Visibility = Visibility.Visible;
             portfolioStatus.Foreground = MelvivikHubUi.Res("HubDangerBrush");
             portfolioStatus.Text = "Не удалось загрузить портфель: " + ex.Message;
@@ -225,6 +227,10 @@ public sealed partial class MainWindow : Window
         {
             // Cleared in finally so that a failed request does not block every later load.
             portfolioLoading = false;
+            if (portfolioDays != days)
+            {
+                _ = LoadPortfolioAsync();
+            }
         }
     }
 

@@ -345,6 +345,8 @@ public sealed partial class MainWindow
         {
             error.Text = "Укажите название бизнеса.";
             error.Visibility = Visibility.Visible;
+            // The dialog has closed by now, so the message is shown on its own, as for a failed request.
+            await ShowDialogAsync("Не удалось создать бизнес", error.Text);
             return;
         }
         try

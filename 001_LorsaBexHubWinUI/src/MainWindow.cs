@@ -473,11 +473,18 @@ public sealed partial class MainWindow : Window
         detailStatus.Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush");
         detailStatus.Text = "Загружаем аналитику…";
 
+        var days = detailDays;
         try
         {
             // detailDays is read when the request starts. A period picked while this load is
             // running does not change which period this request asks for.
-            var (data, state, asOf) = await api.GetBusinessAnalyticsAsync(bid, detailDays);
+            var (data, state, asOf) = await api.GetBusinessAnalyticsAsync(bid, days);
+            // A business or period picked meanwhile was dropped above as busy: this answer is not
+            // its data, so it is neither stored nor shown, and the finally loads the new choice.
+            if (detailBusinessId != bid || detailDays != days)
+            {
+                return;
+            }
             // The state and timestamp are stored before rendering because RenderBusinessDetail
             // reads detailDataState to decide on the stale banner.
             detailData = data;
@@ -487,6 +494,8 @@ public sealed partial class MainWindow : Window
         }
         catch (HubApiException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {
+            // No data is held after a failure, so picking the same period or business again retries.
+            detailData = null;
             detailContent.Children.Clear();
             detailStatus.Visibility = Visibility.Visible;
             detailStatus.Foreground = (Brush)MelvivikHubUi.Res("HubWarnBrush");
@@ -494,6 +503,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            detailData = null;
             detailStatus.Visibility = Visibility.Visible;
             detailStatus.Foreground = (Brush)MelvivikHubUi.Res("HubDangerBrush");
             detailStatus.Text = "Не удалось загрузить аналитику: " + ex.Message;
@@ -501,6 +511,10 @@ public sealed partial class MainWindow : Window
         finally
         {
             detailLoading = false;
+            if (detailBusinessId != bid || detailDays != days)
+            {
+                _ = LoadBusinessDetailAsync();
+            }
         }
     }
 

@@ -1,5 +1,7 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace LorsaBex.Hub.Tests;
@@ -52,6 +54,28 @@ public static class Hub
         var saved = File.ReadAllText(path);
         File.WriteAllText(path, "{ broken");
         return new HubServerProcess.Restore(() => File.WriteAllText(path, saved));
+    }
+
+    /// <summary>A server on a free port of 127.0.0.1 that answers every request 200 with a body that is not JSON, until disposed.</summary>
+    public static IDisposable Garbled(out string url)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        var listener = new HttpListener { Prefixes = { url + "/" } };
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync("{ broken"u8.ToArray());
+                context.Response.Close();
+            }
+        });
+        return new HubServerProcess.Restore(listener.Close);
     }
 
     /// <summary>Replaces a data file (e.g. releases.json) until disposed.</summary>

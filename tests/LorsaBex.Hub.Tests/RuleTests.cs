@@ -18,6 +18,10 @@ public sealed class RuleTests(HubServerProcess server)
             phone.Do("tab Советник", "Сервер недоступен, попробуйте позже.", "Button: Повторить");
         phone.Do("tap Повторить", "Пока нет советов");
 
+        // Started again on a server whose answers do not parse: the copy stays, not labelled as a lost connection.
+        using (Hub.Garbled(out var garbled))
+            new Phone(garbled, phone.DataDir).WaitFor("=== HomePage", "Не удалось обновить — показаны сохранённые данные · сохранено", "Пока нет бизнесов");
+
         // Started again with no way to the server: the token stays, the hub opens on the copy.
         using var offline = new Phone(Unreachable, phone.DataDir);
         offline.WaitFor("=== HomePage", "Нет связи — показаны сохранённые данные · сохранено", "Пока нет бизнесов");

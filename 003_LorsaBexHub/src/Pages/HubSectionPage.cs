@@ -211,18 +211,31 @@ public abstract class HubSectionPage : ContentPage
             }
             inspectResponse?.Invoke(response);
             var json = await response.Content.ReadAsStringAsync();
-            // The raw body is cached before parsing, so a body that fails to deserialize is still
-            // stored; TryRenderCache later swallows that parse error and reports false.
-            localStore.SetCache(cacheKey, json);
             var value = JsonSerializer.Deserialize<T>(json, ApiClient.JsonOptions);
             // A JSON "null" body still counts as Fresh, yet nothing is rendered and the status
             // text is left unchanged.
             if (value is not null)
             {
                 render(value);
+                // The raw body is cached only once it has parsed and rendered, so a body that
+                // fails either way never replaces the last good snapshot.
+                localStore.SetCache(cacheKey, json);
                 SetStatus("Данные обновлены.");
             }
             return LoadOutcome.Fresh;
+        }
+        catch (Exception ex) when (ex is not (HttpRequestException or OperationCanceledException or IOException))
+        {
+            // The server answered, but its body did not parse or did not render: not a lost
+            // connection. The last good snapshot is drawn again in full, since a failed render
+            // may have left the section half drawn.
+            if (TryRenderCache(cacheKey, render))
+            {
+                SetStatus("Не удалось обновить — показаны сохранённые данные" + CacheSuffix(cacheKey) + ".");
+                return LoadOutcome.CacheOnly;
+            }
+            SetStatus("Не удалось прочитать ответ сервера.");
+            return LoadOutcome.ServerError;
         }
         catch (Exception) // timeout / offline / DNS → cache
         {

@@ -355,10 +355,10 @@ public sealed class BusinessStaffPage : HubSectionPage
             .Where(b => b.BusinessId == businessId || data.Businesses.Count == 1)
             .SelectMany(b => b.Members)
             .ToList();
-        if (members.Count == 0)
+        if (members.Count == 0 && data.Businesses.All(b => b.BusinessId != businessId))
         {
-            // Fallback: if the filter found nobody, show every member in the response rather than
-            // an empty screen.
+            // Fallback: if the response does not hold this business at all, show every member in
+            // it rather than an empty screen; a business that is there with no staff stays empty.
             members = data.Businesses.SelectMany(b => b.Members).ToList();
         }
 
