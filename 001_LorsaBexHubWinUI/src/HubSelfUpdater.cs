@@ -710,9 +710,9 @@ internal sealed class HubSelfUpdater
         {
             // Pairs without '=' are skipped. The key match ignores case, and the first match wins.
             // '+' becomes a space before unescaping.
-            var idx = pair.Split('=', 2);
-            if (idx.Length == 2 && string.Equals(Uri.UnescapeDataString(idx[0]), key, StringComparison.OrdinalIgnoreCase))
-                return Uri.UnescapeDataString(idx[1].Replace("+", " "));
+            var parts = pair.Split('=', 2);
+            if (parts.Length == 2 && string.Equals(Uri.UnescapeDataString(parts[0]), key, StringComparison.OrdinalIgnoreCase))
+                return Uri.UnescapeDataString(parts[1].Replace("+", " "));
         }
         return null;
     }

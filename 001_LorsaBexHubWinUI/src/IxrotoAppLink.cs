@@ -148,24 +148,24 @@ internal static class IxrotoAppLink
             var version = HubSelfUpdater.DisplayVersion(release);
 
             Directory.CreateDirectory(DownloadsDir);
-            var safeVersion = HubSelfUpdater.SafeFileName(Path.GetFileNameWithoutExtension(
+            var baseName = HubSelfUpdater.SafeFileName(Path.GetFileNameWithoutExtension(
                 HubSelfUpdater.GetReleaseFileName(release.DownloadUrl, version)), "IXROTO-" + version);
-            var target = Path.Combine(DownloadsDir, safeVersion + ".zip");
+            var target = Path.Combine(DownloadsDir, baseName + ".zip");
 
-            var reusable = true;
+            var needsDownload = true;
             if (File.Exists(target))
             {
                 // A hash match means the cached zip already holds this release, so download is
                 // skipped; a mismatch deletes it and forces a fresh download.
-                reusable = !(await HubSelfUpdater.Sha256Async(target))
+                needsDownload = !(await HubSelfUpdater.Sha256Async(target))
                     .Equals(release.Sha256, StringComparison.OrdinalIgnoreCase);
-                if (reusable)
+                if (needsDownload)
                 {
                     File.Delete(target);
                 }
             }
 
-            if (reusable)
+            if (needsDownload)
             {
                 await DownloadWithProgressAsync(http, release.DownloadUrl, target, progress, ct);
             }

@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(chip);
         }
         // The row scrolls horizontally only, so a long list of stores does not wrap.
-        var scroller = new ScrollViewer
+        return new ScrollViewer
         {
             Content = panel,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -192,7 +192,6 @@ public sealed partial class MainWindow : Window
             HorizontalScrollMode = ScrollMode.Auto,
             VerticalScrollMode = ScrollMode.Disabled
         };
-        return scroller;
     }
 
     private Border BuildRevenueByDayCard(AnalyticsStoreDto store)
@@ -208,15 +207,15 @@ public sealed partial class MainWindow : Window
         var maxRev = data.Count == 0 ? 0m : data.Max(p => p.Revenue);
         if (maxRev > 0)
         {
-            var head2 = new TextBlock
+            var maxLabel = new TextBlock
             {
                 Text = "макс. " + MelvivikHubUi.FmtMoney((double)maxRev),
                 Foreground = MelvivikHubUi.Res("HubMutedTextBrush"),
                 FontSize = 12,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(head2, 1);
-            head.Children.Add(head2);
+            Grid.SetColumn(maxLabel, 1);
+            head.Children.Add(maxLabel);
         }
         stack.Children.Add(head);
 
@@ -320,7 +319,7 @@ public sealed partial class MainWindow : Window
             // visitors against a maximum of 80 gives 60 px.
             if (visitors is not null && hour < visitors.Count && maxVis > 0 && visitors[hour] > 0)
             {
-                var button = new Border
+                var bar = new Border
                 {
                     Background = MelvivikHubUi.WithAlpha(MelvivikHubUi.Res("HubInfoBrush"), 90),
                     Height = Math.Max(2, (double)visitors[hour] / maxVis * 120),
@@ -328,16 +327,16 @@ public sealed partial class MainWindow : Window
                     VerticalAlignment = VerticalAlignment.Bottom,
                     Margin = new Thickness(1, 0, 1, 0)
                 };
-                ToolTipService.SetToolTip(button, tip);
-                Grid.SetColumn(button, hour);
-                Grid.SetRow(button, 0);
-                grid.Children.Add(button);
+                ToolTipService.SetToolTip(bar, tip);
+                Grid.SetColumn(bar, hour);
+                Grid.SetRow(bar, 0);
+                grid.Children.Add(bar);
             }
             // maxRcpt can be 0 when only visitors have data, and this check keeps the height from
             // dividing by zero.
             if (maxRcpt > 0 && receipts[hour] > 0)
             {
-                var button = new Border
+                var bar = new Border
                 {
                     Background = MelvivikHubUi.Res("HubAccentBrush"),
                     Height = Math.Max(2, (double)receipts[hour] / maxRcpt * 120),
@@ -345,10 +344,10 @@ public sealed partial class MainWindow : Window
                     VerticalAlignment = VerticalAlignment.Bottom,
                     Margin = new Thickness(3, 0, 3, 0)
                 };
-                ToolTipService.SetToolTip(button, tip);
-                Grid.SetColumn(button, hour);
-                Grid.SetRow(button, 0);
-                grid.Children.Add(button);
+                ToolTipService.SetToolTip(bar, tip);
+                Grid.SetColumn(bar, hour);
+                Grid.SetRow(bar, 0);
+                grid.Children.Add(bar);
             }
             // Hour labels appear only every three hours: 0, 3, 6 … 21.
             if (hour % 3 == 0)

@@ -82,10 +82,9 @@ public sealed partial class MainWindow : Window
                 VerticalContentAlignment = VerticalAlignment.Center
             };
 
-            string captured = value;
             button.Click += (_, _) =>
             {
-                selectedType[0] = captured;
+                selectedType[0] = value;
                 // Every tile is re-checked against the selection, so exactly one stays checked.
                 // Clicking the selected tile again leaves it selected, so the choice cannot be
                 // cleared.
@@ -93,7 +92,7 @@ public sealed partial class MainWindow : Window
                     b.IsChecked = v == selectedType[0];
             };
 
-            typeButtons.Add((button, captured));
+            typeButtons.Add((button, value));
             typeGrid.Children.Add(button);
         }
 
@@ -133,10 +132,9 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     // The name is trimmed, and a blank note becomes null.
-                    BusinessDto business = await api.PostAsync<CreateBusinessRequest, BusinessDto>(
+                    created = await api.PostAsync<CreateBusinessRequest, BusinessDto>(
                         "/api/hub/businesses",
                         new CreateBusinessRequest(nameBox.Text.Trim(), selectedType[0], string.IsNullOrWhiteSpace(notesBox.Text) ? null : notesBox.Text.Trim()));
-                    created = business;
                 }
                 catch (Exception ex)
                 {
@@ -242,7 +240,7 @@ public sealed partial class MainWindow : Window
         };
 
         // changed is true only after the PUT succeeds, so a cancelled dialog shows no message.
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary & changed)
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary && changed)
         {
             ShowAction("Пароль изменён.");
         }

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        var maskButton = new Button
+        var button = new Button
         {
             Content = new StackPanel
             {
@@ -129,11 +129,11 @@ public sealed partial class MainWindow : Window
         };
         // The click handler navigates to this captured value.
         var target = item.Nav;
-        maskButton.Click += (_, _) => ShowPanel(target);
+        button.Click += (_, _) => ShowPanel(target);
         // If the same key is built twice, the later button replaces the earlier one in the lookup.
-        navButtons[item.Nav] = maskButton;
+        navButtons[item.Nav] = button;
         navLabels[item.Nav] = label;
-        return maskButton;
+        return button;
     }
 
     private void ApplyNavActive(HubNav nav)

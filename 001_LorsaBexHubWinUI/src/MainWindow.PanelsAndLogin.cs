@@ -374,11 +374,11 @@ public sealed partial class MainWindow : Window
 
         // The 380 px width here equals the card shell width, so the content fills the card
         // exactly.
-        var invite = new StackPanel { Spacing = 0, Width = 380 };
-        invite.Children.Add(CardBrand("Вход", "Рады видеть вас снова"));
-        invite.Children.Add(form);
+        var cardPanel = new StackPanel { Spacing = 0, Width = 380 };
+        cardPanel.Children.Add(CardBrand("Вход", "Рады видеть вас снова"));
+        cardPanel.Children.Add(form);
 
-        loginCardShell = MelvivikHubUi.Card(invite, 0);
+        loginCardShell = MelvivikHubUi.Card(cardPanel, 0);
         loginCardShell.Width = 380;
         loginCardShell.HorizontalAlignment = HorizontalAlignment.Center;
         loginCardShell.VerticalAlignment = VerticalAlignment.Center;

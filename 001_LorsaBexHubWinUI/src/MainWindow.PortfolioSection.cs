@@ -151,8 +151,7 @@ public sealed partial class MainWindow : Window
             // Starts checked for the period currently selected, so a rebuilt section keeps the
             // user's choice.
             var btn = new ToggleButton { Content = label, MinWidth = 92, IsChecked = days == portfolioDays };
-            var capturedDays = days;
-            btn.Click += (_, _) => SetPortfolioPeriod(capturedDays);
+            btn.Click += (_, _) => SetPortfolioPeriod(days);
             portfolioPeriodButtons.Add((btn, days));
             periodRow.Children.Add(btn);
         }
@@ -291,12 +290,12 @@ public sealed partial class MainWindow : Window
         var totals = data.Totals;
         // Worded from the period the server reports rather than the selected button, e.g. 1 gives
         // "за 1 день" and 30 gives "за 30 дн.".
-        var stats = data.WindowDays == 1 ? "за 1 день" : $"за {data.WindowDays} дн.";
+        var sub = data.WindowDays == 1 ? "за 1 день" : $"за {data.WindowDays} дн.";
         var tiles = new List<Border>
         {
-            BuildKpiTile("\uE825", "HubAccentIndigo", "Выручка", MelvivikHubUi.FmtMoney((double)totals.Revenue), stats),
-            BuildKpiTile("\uE8A1", "HubAccentViolet", "Чеки", totals.Receipts.ToString(System.Globalization.CultureInfo.InvariantCulture), stats),
-            BuildKpiTile("\uE1D0", "HubAccentAmber", "Средний чек", MelvivikHubUi.FmtMoney((double)totals.AvgReceipt), stats),
+            BuildKpiTile("\uE825", "HubAccentIndigo", "Выручка", MelvivikHubUi.FmtMoney((double)totals.Revenue), sub),
+            BuildKpiTile("\uE8A1", "HubAccentViolet", "Чеки", totals.Receipts.ToString(System.Globalization.CultureInfo.InvariantCulture), sub),
+            BuildKpiTile("\uE1D0", "HubAccentAmber", "Средний чек", MelvivikHubUi.FmtMoney((double)totals.AvgReceipt), sub),
             BuildKpiTile("\uE909", "HubAccentEmerald", "Бизнесы", totals.ActiveBusinesses.ToString(System.Globalization.CultureInfo.InvariantCulture), $"подключено к данным: {totals.LinkedBusinesses}, с данными: {totals.BusinessesWithData}"),
         };
         for (var i = 0; i < tiles.Count; i++)

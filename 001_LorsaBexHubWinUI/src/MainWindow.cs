@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
             Text = app.Name,
             FontWeight = FontWeights.Bold,
             FontSize = 20,
-            Foreground = (Brush)MelvivikHubUi.Res("HubTextBrush"),
+            Foreground = MelvivikHubUi.Res("HubTextBrush"),
             VerticalAlignment = VerticalAlignment.Center,
         });
 
@@ -59,16 +59,16 @@ public sealed partial class MainWindow : Window
 
         var sub = SubscriptionBadge(app.Subscription);
         // The subscription badge is added only when both its text and its brush key are present.
-        if (sub is { } badge && badge.Item1 is not null && badge.Item2 is not null)
+        if (sub is { } badge && badge.Text is not null && badge.BrushKey is not null)
         {
-            titleRow.Children.Add(MelvivikHubUi.PillBadge(badge.Item1, badge.Item2));
+            titleRow.Children.Add(MelvivikHubUi.PillBadge(badge.Text, badge.BrushKey));
         }
         body.Children.Add(titleRow);
 
         body.Children.Add(new TextBlock
         {
             Text = app.DescriptionRu,
-            Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"),
+            Foreground = MelvivikHubUi.Res("HubMutedTextBrush"),
             FontSize = 13,
             TextWrapping = TextWrapping.Wrap,
         });
@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
                 Text = $"от {MelvivikHubUi.FmtQty((double)price)} сомони/мес",
                 FontWeight = FontWeights.Bold,
                 FontSize = 15,
-                Foreground = (Brush)MelvivikHubUi.Res($"{accent}Brush"),
+                Foreground = MelvivikHubUi.Res($"{accent}Brush"),
             });
         }
 
@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
             {
                 Text = subLine,
                 FontSize = 11,
-                Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"),
+                Foreground = MelvivikHubUi.Res("HubMutedTextBrush"),
                 TextWrapping = TextWrapping.Wrap,
             });
         }
@@ -162,9 +162,9 @@ public sealed partial class MainWindow : Window
     private StackPanel BuildIxrotoActions()
     {
         var box = new StackPanel { Spacing = 8 };
-        var progressText = new TextBlock { Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var progressText = new TextBlock { Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         var progressBar = new ProgressBar { Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed };
-        var errorText = new TextBlock { Foreground = (Brush)MelvivikHubUi.Res("HubDangerBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var errorText = new TextBlock { Foreground = MelvivikHubUi.Res("HubDangerBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var action = MelvivikHubUi.PrimaryButton("…");
         action.HorizontalAlignment = HorizontalAlignment.Left;
@@ -248,9 +248,9 @@ public sealed partial class MainWindow : Window
     private StackPanel BuildPlumberActions()
     {
         var box = new StackPanel { Spacing = 8 };
-        var progressText = new TextBlock { Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var progressText = new TextBlock { Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         var progressBar = new ProgressBar { Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed };
-        var errorText = new TextBlock { Foreground = (Brush)MelvivikHubUi.Res("HubDangerBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var errorText = new TextBlock { Foreground = MelvivikHubUi.Res("HubDangerBrush"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var action = MelvivikHubUi.PrimaryButton("…");
         action.HorizontalAlignment = HorizontalAlignment.Left;
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
         var versionText = new TextBlock
         {
             Text = "LORSABEX · версия " + HubSelfUpdater.CurrentVersion(),
-            Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"),
+            Foreground = MelvivikHubUi.Res("HubMutedTextBrush"),
             FontSize = 13,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
             Text = "",
             FontSize = 20,
             FontWeight = FontWeights.Bold,
-            Foreground = (Brush)MelvivikHubUi.Res("HubTextBrush"),
+            Foreground = MelvivikHubUi.Res("HubTextBrush"),
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Window
         headerRow.Children.Add(detailHeaderName);
 
         var periodRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 0, 0, 10) };
-        periodRow.Children.Add(new TextBlock { Text = "Период:", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)MelvivikHubUi.Res("HubTextBrush") });
+        periodRow.Children.Add(new TextBlock { Text = "Период:", VerticalAlignment = VerticalAlignment.Center, Foreground = MelvivikHubUi.Res("HubTextBrush") });
 
         // The section can be rebuilt, so the list is emptied first. Buttons from an earlier build
         // would otherwise keep being updated.
@@ -390,13 +390,12 @@ public sealed partial class MainWindow : Window
             // The initial checked state follows the period already in use, so a rebuild keeps the
             // selection.
             var btn = new ToggleButton { Content = label, MinWidth = 92, IsChecked = days == detailDays };
-            var value = days;
-            btn.Click += (_, _) => SetDetailPeriod(value);
+            btn.Click += (_, _) => SetDetailPeriod(days);
             detailPeriodButtons.Add((btn, days));
             periodRow.Children.Add(btn);
         }
 
-        detailStatus = new TextBlock { Text = "Загружаем аналитику…", Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+        detailStatus = new TextBlock { Text = "Загружаем аналитику…", Foreground = MelvivikHubUi.Res("HubMutedTextBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
         detailContent = new StackPanel { Spacing = 12 };
 
         var box = new StackPanel { Spacing = 12 };
@@ -470,7 +469,7 @@ public sealed partial class MainWindow : Window
 
         detailLoading = true;
         detailStatus.Visibility = Visibility.Visible;
-        detailStatus.Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush");
+        detailStatus.Foreground = MelvivikHubUi.Res("HubMutedTextBrush");
         detailStatus.Text = "Загружаем аналитику…";
 
         var days = detailDays;
@@ -498,14 +497,14 @@ public sealed partial class MainWindow : Window
             detailData = null;
             detailContent.Children.Clear();
             detailStatus.Visibility = Visibility.Visible;
-            detailStatus.Foreground = (Brush)MelvivikHubUi.Res("HubWarnBrush");
+            detailStatus.Foreground = MelvivikHubUi.Res("HubWarnBrush");
             detailStatus.Text = "Данных пока нет: бизнес не подключён к источнику или аналитика ещё не собрана.";
         }
         catch (Exception ex)
         {
             detailData = null;
             detailStatus.Visibility = Visibility.Visible;
-            detailStatus.Foreground = (Brush)MelvivikHubUi.Res("HubDangerBrush");
+            detailStatus.Foreground = MelvivikHubUi.Res("HubDangerBrush");
             detailStatus.Text = "Не удалось загрузить аналитику: " + ex.Message;
         }
         finally
@@ -548,7 +547,7 @@ public sealed partial class MainWindow : Window
             detailContent.Children.Add(new TextBlock
             {
                 Text = "Пока нет данных по точкам за выбранный период.",
-                Foreground = (Brush)MelvivikHubUi.Res("HubMutedTextBrush"),
+                Foreground = MelvivikHubUi.Res("HubMutedTextBrush"),
                 TextWrapping = TextWrapping.Wrap,
             });
             return;
