@@ -97,11 +97,11 @@ public sealed class HubShell : Shell
 
         var tabs = new TabBar();
 
-        tabs.Items.Add(TabFor("Главная", "home", "\ue88a", () => new HomePage()));
-        tabs.Items.Add(TabFor("Бизнесы", "businesses", "\uea12", () => new BusinessesPage()));
-        tabs.Items.Add(TabFor("Советник", "advisor", "\uf092", () => new Pages.Advisor.AdvisorPage()));
-        tabs.Items.Add(TabFor("Приложения", "apps", "\ue5c3", () => new AppsPage()));
-        tabs.Items.Add(TabFor("Ещё", "more", "\ue5d3", () => new MorePage()));
+        tabs.Items.Add(TabFor("Главная", "home", Icons.Home, () => new HomePage()));
+        tabs.Items.Add(TabFor("Бизнесы", "businesses", Icons.Storefront, () => new BusinessesPage()));
+        tabs.Items.Add(TabFor("Советник", "advisor", Icons.Insights, () => new Pages.Advisor.AdvisorPage()));
+        tabs.Items.Add(TabFor("Приложения", "apps", Icons.Apps, () => new AppsPage()));
+        tabs.Items.Add(TabFor("Ещё", "more", Icons.MoreHoriz, () => new MorePage()));
 
         Items.Add(tabs);
     }

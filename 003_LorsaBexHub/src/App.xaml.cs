@@ -1,5 +1,3 @@
-using LorsaBex.Hub;
-
 namespace LorsaBex.Hub;
 
 /// <summary>

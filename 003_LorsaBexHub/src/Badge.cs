@@ -10,7 +10,7 @@ public sealed class Badge : Border
         BackgroundColor = soft;
         StrokeThickness = 0;
         Padding = new Thickness(10, 4);
-        StrokeShape = new RoundRectangle { CornerRadius = 999 };
+        StrokeShape = new RoundRectangle { CornerRadius = Theme.RadiusFull };
         HorizontalOptions = LayoutOptions.Start;
         VerticalOptions = LayoutOptions.Center;
         Content = new Label { Text = text, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = strong };

@@ -108,7 +108,7 @@ public sealed class ListRow : ContentView
 
         if (chevron)
         {
-            Add(new Icon("\uE5CC", 22, Theme.TextPlaceholder), GridLength.Auto);
+            Add(new Icon(Icons.ChevronRight, 22, Theme.TextPlaceholder), GridLength.Auto);
         }
 
         var surface = new Border

@@ -27,7 +27,7 @@ public sealed class StepIndicator : ContentView
             {
                 HeightRequest = 8,
                 StrokeThickness = 0,
-                StrokeShape = new RoundRectangle { CornerRadius = 999 }
+                StrokeShape = new RoundRectangle { CornerRadius = Theme.RadiusFull }
             };
             segments.Add(segment);
             grid.Add(segment, i, 0);

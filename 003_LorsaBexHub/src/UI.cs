@@ -46,14 +46,13 @@ namespace LorsaBex.Hub
             if (bottomContent is not null) content.Children.Add(bottomContent);
 
             // Rounded bottom corners only.
-            var header = new Border
+            return new Border
             {
                 StrokeThickness = 0,
                 StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(0, 0, 24, 24) },
                 Background = HeaderGradient(),
                 Content = content
             };
-            return header;
         }
 
         /// <summary>
@@ -183,7 +182,7 @@ namespace LorsaBex.Hub
             };
             // The magnifier glyph is drawn by Icon, with the same size and placeholder colour as
             // the InputField icon.
-            grid.Add(new Icon("\uE8B6", 22, Theme.TextPlaceholder), 0, 0);
+            grid.Add(new Icon(Icons.Search, 22, Theme.TextPlaceholder), 0, 0);
             grid.Add(entry, 1, 0);
 
             return new Border
@@ -191,7 +190,7 @@ namespace LorsaBex.Hub
                 BackgroundColor = Theme.Field,
                 StrokeThickness = 0,
                 Padding = new Thickness(16, 0),
-                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 999 },
+                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = Theme.RadiusFull },
                 Content = grid
             };
         }
@@ -243,7 +242,7 @@ namespace LorsaBex.Hub
         {
             // Zero padding and equal minimum sizes keep the glyph centred and stop the platform
             // shrinking the button below a square.
-            var button = new Button
+            return new Button
             {
                 Text = glyph,
                 FontFamily = "MaterialIcons",
@@ -258,14 +257,13 @@ namespace LorsaBex.Hub
                 MinimumWidthRequest = size,
                 Padding = 0
             };
-            return button;
         }
 
         public static Button GhostCloseButton()
         {
             // Built from IconButton and then overridden: a radius of 18 on a 36-unit button makes
             // it a circle.
-            var b = IconButton("\uE5CD", background: Colors.Transparent, size: 36, iconSize: 18);
+            var b = IconButton(Icons.Close, background: Colors.Transparent, size: 36, iconSize: 18);
             b.TextColor = Theme.Danger;
             b.CornerRadius = 18;
             return b;

@@ -152,7 +152,7 @@ public abstract class HubSectionPage : ContentPage
 
     // ------------ native drawing helpers ------------
 
-    protected void BeginRestyledSection(string? caption = null)
+    protected void BeginSection(string? caption = null)
     {
         body.Children.Clear();
         var titleBlock = new VerticalStackLayout { Spacing = 2 };
@@ -300,13 +300,13 @@ public abstract class HubSectionPage : ContentPage
         return outcome switch
         {
             LoadOutcome.AuthRequired => new EmptyStateView(
-                "\uE7FD", "Требуется вход. Сессия истекла — войдите заново.", "Войти",
+                Icons.Person, "Требуется вход. Сессия истекла — войдите заново.", "Войти",
                 () => AppRoot.SetRoot(RootKind.Login), Theme.AccentAmber, Theme.AccentAmberSoft),
             LoadOutcome.ServerError => new EmptyStateView(
-                "\uE627", "Сервер недоступен, попробуйте позже.", "Повторить",
+                Icons.Sync, "Сервер недоступен, попробуйте позже.", "Повторить",
                 () => _ = LoadAsync(false), Theme.AccentRose, Theme.AccentRoseSoft),
             _ => new EmptyStateView(
-                "\uE627", "Не удалось загрузить данные. Проверьте подключение.", "Повторить",
+                Icons.Sync, "Не удалось загрузить данные. Проверьте подключение.", "Повторить",
                 () => _ = LoadAsync(false), Theme.AccentRose, Theme.AccentRoseSoft),
         };
     }

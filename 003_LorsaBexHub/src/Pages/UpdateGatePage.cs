@@ -84,7 +84,7 @@ public sealed class UpdateGatePage : ContentPage
             Padding = new Thickness(24, 72, 24, 56),
             Children =
             {
-                new IconChip("\uE5D5", Colors.White, Colors.White.WithAlpha(0.18f), 64, 34)
+                new IconChip(Icons.Refresh, Colors.White, Colors.White.WithAlpha(0.18f), 64, 34)
                 {
                     HorizontalOptions = LayoutOptions.Center
                 },

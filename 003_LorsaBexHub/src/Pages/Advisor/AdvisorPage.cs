@@ -21,7 +21,7 @@ public sealed class AdvisorPage : HubSectionPage
     {
         // Starts the section before loading so the skeleton has a body to fill; Render starts it
         // again so a second render, cached then fresh, replaces rather than appends.
-        BeginRestyledSection("Что улучшить в ваших бизнесах");
+        BeginSection("Что улучшить в ваших бизнесах");
         await LoadEndpointWithSkeletonAsync<AdvisorInsightsResponse>(
             "/api/hub/advisor/insights",
             CacheKey,
@@ -31,7 +31,7 @@ public sealed class AdvisorPage : HubSectionPage
 
     private void Render(AdvisorInsightsResponse data)
     {
-        BeginRestyledSection("Что улучшить в ваших бизнесах");
+        BeginSection("Что улучшить в ваших бизнесах");
         // Severity arrives as free text, so the count ignores case; "critical" and "CRITICAL" both
         // count.
         var critical = data.Insights.Count(i =>
@@ -95,7 +95,7 @@ public sealed class AdvisorPage : HubSectionPage
                 BackgroundColor = Theme.WarningSoft,
                 StrokeThickness = 0,
                 Padding = new Thickness(12, 8),
-                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle {CornerRadius = 999},
+                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle {CornerRadius = Theme.RadiusFull},
                 Content = new Label
                 {
                     Text = $"{item.BusinessName}: день {day}/{required}",

@@ -21,7 +21,7 @@ public sealed class AppsPage : HubSectionPage
     private const string CacheKey = "hub_catalog";
     private const string IxrotoPackage = "store.melvivik.ixroto";
     private const string PlumberPackage = "store.melvivik.plumber";
-    private const string IxrotoFallbackUrl = "https://marketplace.example/";
+    private const string MarketplaceFallbackUrl = "https://marketplace.example/";
 
     public AppsPage() : base("Приложения")
     {
@@ -31,7 +31,7 @@ public sealed class AppsPage : HubSectionPage
     protected override async Task LoadAsync(bool useCacheFirst)
     {
         // The section is reset before loading so the skeleton starts from an empty body.
-        BeginRestyledSection("Приложения платформы MELVIVIK");
+        BeginSection("Приложения платформы MELVIVIK");
         await this.LoadEndpointWithSkeletonAsync<List<CatalogItemDto>>("/api/hub/catalog", CacheKey, Render,
             useCacheFirst, 3, null);
     }
@@ -40,7 +40,7 @@ public sealed class AppsPage : HubSectionPage
     {
         // Reset again because Render may run twice, once from cache and once from the network, and
         // cards must not be appended twice.
-        BeginRestyledSection("Приложения платформы MELVIVIK");
+        BeginSection("Приложения платформы MELVIVIK");
         // An empty list shows a placeholder card instead of a blank page.
         if (catalog.Count == 0)
         {
@@ -62,9 +62,9 @@ public sealed class AppsPage : HubSectionPage
         var kind = BusinessKinds.For(item.BusinessType);
 
         var icon = isIxroto
-            ? new IconChip("\uF033", Theme.AccentTeal, Theme.AccentTealSoft, 48, 24)
+            ? new IconChip(Icons.Medication, Theme.AccentTeal, Theme.AccentTealSoft, 48, 24)
             : isPlumber
-                ? new IconChip("\uEA3C", Theme.AccentSky, Theme.AccentSkySoft, 48, 24)
+                ? new IconChip(Icons.Handyman, Theme.AccentSky, Theme.AccentSkySoft, 48, 24)
                 : new IconChip(kind.Glyph, kind.Strong, kind.Soft, 48, 24);
 
         var grid = new Grid { ColumnSpacing = 12 };
@@ -193,7 +193,7 @@ public sealed class AppsPage : HubSectionPage
             try
             {
                 await Launcher.OpenAsync(string.IsNullOrWhiteSpace(item.WebsiteUrl)
-                    ? IxrotoFallbackUrl : item.WebsiteUrl);
+                    ? MarketplaceFallbackUrl : item.WebsiteUrl);
             }
             catch (Exception ex)
             {

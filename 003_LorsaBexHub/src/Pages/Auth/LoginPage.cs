@@ -88,7 +88,7 @@ public sealed class LoginPage : ContentPage
                 Children =
                 {
                     new Label { Text = "Вход в аккаунт", FontSize = 20, FontAttributes = FontAttributes.Bold, TextColor = Theme.TextPrimary },
-                    UI.InputField("\uE158", emailEntry),
+                    UI.InputField(Icons.Mail, emailEntry),
                     UI.InputField(Icons.Lock, passwordEntry, eye),
                     loginButton,
                     registerButton,

@@ -119,8 +119,7 @@ public sealed class OnboardingPage : ContentPage
                 using var response = await api.PostAsJsonRawAsync("/api/hub/businesses", new CreateBusinessRequest(name, picker.Selected, null));
                 if (!response.IsSuccessStatusCode)
                 {
-                    var message = await Formats.ReadErrorAsync(response, "Не удалось добавить бизнес.");
-                    SetStatus(message);
+                    SetStatus(await Formats.ReadErrorAsync(response, "Не удалось добавить бизнес."));
                     create.IsEnabled = true;
                     return;
                 }
@@ -163,7 +162,7 @@ public sealed class OnboardingPage : ContentPage
             Children =
             {
                 UI.Muted("Как называется ваш бизнес и чем он занимается?"),
-                UI.InputField("\uEA12", nameEntry),
+                UI.InputField(Icons.Storefront, nameEntry),
                 picker
             }
         }));

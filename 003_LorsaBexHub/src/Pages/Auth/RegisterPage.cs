@@ -72,7 +72,7 @@ public sealed class RegisterPage : ContentPage
             }
         };
 
-        var back = UI.IconButton("\uE5C4", Colors.White,
+        var back = UI.IconButton(Icons.ArrowBack, Colors.White,
             Colors.White.WithAlpha(0.16f), 44, 22);
         back.Clicked += async (_, _) => await Navigation.PopAsync();
 
@@ -111,7 +111,7 @@ public sealed class RegisterPage : ContentPage
                     UI.InputField(Icons.Person, nameEntry, null),
                     UI.InputField(Icons.Mail, emailEntry, null),
                     UI.InputField(Icons.Lock, passwordEntry, eye),
-                    UI.InputField("\uE0CD", phoneEntry, null),
+                    UI.InputField(Icons.Phone, phoneEntry, null),
                     registerButton,
                     statusLabel,
                 },

@@ -53,7 +53,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
             if (current != null)
             {
                 body.Children.Remove(current);
-                body.Children.Add(new EmptyStateView("\uF092",
+                body.Children.Add(new EmptyStateView(Icons.Insights,
                     "Данных пока нет. Подключите приложение или подождите, пока накопится статистика.",
                     null, null, Theme.AccentAmber, Theme.AccentAmberSoft));
                 SetStatus("Данных пока нет.");
@@ -76,7 +76,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
 
     private void BeginDashboard()
     {
-        BeginRestyledSection("Выручка, часы пик, товары и сотрудники");
+        BeginSection("Выручка, часы пик, товары и сотрудники");
 
         // Период — сразу под заголовком, а не после чартов.
         body.Children.Add(PeriodButtons());
@@ -100,7 +100,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         // logic, which indexes Stores[0].
         if (data.Stores.Count == 0)
         {
-            body.Children.Add(new EmptyStateView("\uF092", "Нет данных по точкам за выбранный период."));
+            body.Children.Add(new EmptyStateView(Icons.Insights, "Нет данных по точкам за выбранный период."));
             return;
         }
 
@@ -126,7 +126,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         var grid = new Grid { ColumnSpacing = 12 };
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        grid.Add(new IconChip("\uE002", Theme.AccentAmber, Colors.White, 40, 20), 0, 0);
+        grid.Add(new IconChip(Icons.Warning, Theme.AccentAmber, Colors.White, 40, 20), 0, 0);
         grid.Add(new VerticalStackLayout
         {
             Spacing = 2,
@@ -174,7 +174,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         var grid = new Grid { ColumnSpacing = 12 };
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        grid.Add(new IconChip("\uE8B5", Theme.AccentAmber, Colors.White, 40, 20), 0, 0);
+        grid.Add(new IconChip(Icons.Schedule, Theme.AccentAmber, Colors.White, 40, 20), 0, 0);
         grid.Add(new VerticalStackLayout
         {
             Spacing = 4,
@@ -222,11 +222,11 @@ public sealed class BusinessDashboardPage : HubSectionPage
         grid.RowSpacing = 10;
 
         grid.Add(new MetricTile("Выручка", Formats.MoneyText(totals.Revenue), Theme.Primary,
-            glyph: "\uEF63", accentStrong: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
+            glyph: Icons.Payments, accentStrong: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
         grid.Add(new MetricTile("Чеки", totals.Receipts.ToString(), null,
-            glyph: "\uEF6E", accentStrong: Theme.AccentSky, accentSoft: Theme.AccentSkySoft), 1, 0);
+            glyph: Icons.ReceiptLong, accentStrong: Theme.AccentSky, accentSoft: Theme.AccentSkySoft), 1, 0);
         grid.Add(new MetricTile("Средний чек", Formats.MoneyText(totals.AvgReceipt), null,
-            glyph: "\uE8CC", accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 0, 1);
+            glyph: Icons.ShoppingCart, accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 0, 1);
         grid.Add(VisitorsTile(totals), 1, 1);
 
         return grid;
@@ -240,12 +240,12 @@ public sealed class BusinessDashboardPage : HubSectionPage
         // "0".
         if (totals.Visitors is not { } visitors)
             return new MetricTile("Посетители", "—", null, delta: "Нет камеры-счётчика",
-                glyph: "\uE7EF", accentStrong: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
+                glyph: Icons.Group, accentStrong: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
 
         return new MetricTile("Посетители", visitors.ToString(), null,
             delta: totals.ConversionPct is { } conversion ? $"Конверсия {conversion:0.#}%" : null,
             deltaColor: Theme.Success,
-            glyph: "\uE7EF", accentStrong: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
+            glyph: Icons.Group, accentStrong: Theme.AccentViolet, accentSoft: Theme.AccentVioletSoft);
     }
 
     private View StorePicker(System.Collections.Generic.List<AnalyticsStoreDto> stores)
@@ -283,7 +283,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         // Any Type other than "warehouse", including null, gets the store icon and colours.
         var warehouse = string.Equals(store.Type, "warehouse", StringComparison.OrdinalIgnoreCase);
         body.Children.Add(UI.TitleWithIcon(
-            warehouse ? "\uE558" : "\uE8D1",
+            warehouse ? Icons.LocalShipping : Icons.Store,
             warehouse ? Theme.AccentViolet : Theme.AccentIndigo,
             warehouse ? Theme.AccentVioletSoft : Theme.AccentIndigoSoft,
             store.Name));
@@ -329,7 +329,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         chart.SetData(points, maxText: peak > 0 ? Formats.MoneyText(peak) : null);
 
         var stack = new VerticalStackLayout { Spacing = 8 };
-        stack.Children.Add(UI.TitleWithIcon("\uE26B", Theme.AccentIndigo, Theme.AccentIndigoSoft,
+        stack.Children.Add(UI.TitleWithIcon(Icons.BarChart, Theme.AccentIndigo, Theme.AccentIndigoSoft,
             "Выручка по дням"));
         stack.Children.Add(chart);
         return UI.Card(stack);
@@ -352,7 +352,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
         chart.SetData(points, visitors, maxText: peak > 0 ? peak.ToString() : null);
 
         var stack = new VerticalStackLayout { Spacing = 8 };
-        stack.Children.Add(UI.TitleWithIcon("\uE8B5", Theme.AccentAmber, Theme.AccentAmberSoft,
+        stack.Children.Add(UI.TitleWithIcon(Icons.Schedule, Theme.AccentAmber, Theme.AccentAmberSoft,
             "Часы пик"));
         stack.Children.Add(chart);
         // An empty but non-null visitor list also gets the receipts-only caption.
@@ -369,7 +369,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
             .Take(5).ToList();
         // Ranks start at 1 so the first row matches the highlight in TopProductRow.
         return UI.Section("Топ товаров", products.Select((p, i) => TopProductRow(i + 1, p)),
-            ("\uE574", Theme.AccentEmerald, Theme.AccentEmeraldSoft));
+            (Icons.Category, Theme.AccentEmerald, Theme.AccentEmeraldSoft));
     }
 
     // Номер места — круглый чип; 1-е место выделено цветом.
@@ -411,7 +411,7 @@ public sealed class BusinessDashboardPage : HubSectionPage
             .OrderByDescending(s => s.Revenue).ToList();
         return UI.Section("Сотрудники (продуктивность)",
             staff.Select((s, i) => StaffRow(s, isBest: i == 0 && staff.Count > 1)),
-            ("\uE7EF", Theme.AccentViolet, Theme.AccentVioletSoft));
+            (Icons.Group, Theme.AccentViolet, Theme.AccentVioletSoft));
     }
 
     // «Лучший» — первый по выручке: бейдж и подсветка строки.

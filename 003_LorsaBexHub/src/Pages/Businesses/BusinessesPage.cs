@@ -30,7 +30,7 @@ public sealed class BusinessesPage : HubSectionPage
 
     protected override async Task LoadAsync(bool useCacheFirst)
     {
-        BeginRestyledSection("Все ваши компании и их подключения");
+        BeginSection("Все ваши компании и их подключения");
         await LoadEndpointWithSkeletonAsync<List<BusinessDto>>("/api/hub/businesses", CacheKey, Render, useCacheFirst, 4);
     }
 
@@ -38,7 +38,7 @@ public sealed class BusinessesPage : HubSectionPage
     {
         // The section is reset again on every render because Render can run more than once per
         // load, e.g. from cache and then from the network.
-        BeginRestyledSection("Все ваши компании и их подключения");
+        BeginSection("Все ваши компании и их подключения");
 
         var addButton = UI.PrimaryButton("Добавить бизнес");
         addButton.Clicked += (_, _) => ShowAddSheetAsync();
@@ -47,7 +47,7 @@ public sealed class BusinessesPage : HubSectionPage
         if (businesses.Count == 0)
         {
             body.Children.Add(new EmptyStateView(
-                "\uea12",
+                Icons.Storefront,
                 "Нет бизнесов. Добавьте первый — аптеку, магазин, кафе или что-то ещё.",
                 accentStrong: Theme.AccentIndigo,
                 accentSoft: Theme.AccentIndigoSoft));
@@ -146,8 +146,7 @@ public sealed class BusinessesPage : HubSectionPage
                         new CreateBusinessRequest(name, picker.Selected, null));
                     if (!response.IsSuccessStatusCode)
                     {
-                        var error = await Formats.ReadErrorAsync(response, "Не удалось добавить бизнес.");
-                        errorLabel.Text = error;
+                        errorLabel.Text = await Formats.ReadErrorAsync(response, "Не удалось добавить бизнес.");
                         submit.IsEnabled = true;
                         return;
                     }
@@ -164,7 +163,7 @@ public sealed class BusinessesPage : HubSectionPage
             };
 
             var layout = new VerticalStackLayout { Spacing = 12 };
-            layout.Children.Add(UI.InputField("\uea12", nameEntry));
+            layout.Children.Add(UI.InputField(Icons.Storefront, nameEntry));
             layout.Children.Add(picker);
             layout.Children.Add(errorLabel);
             layout.Children.Add(submit);
@@ -201,8 +200,8 @@ public sealed class BusinessesPage : HubSectionPage
                 rows.Add(new ListRow(title, subtitle, null, null, null, null, true, () => completion.TrySetResult(action),
                     new IconChip(glyph, strong, soft, size: 40, iconSize: 20)));
 
-            Entry("analytics", "Аналитика", "Выручка, часы пик и топ товаров", "\uf092", Theme.AccentIndigo, Theme.AccentIndigoSoft);
-            Entry("staff", "Сотрудники", "Команда и зарплаты", "\ue7ef", Theme.AccentSky, Theme.AccentSkySoft);
+            Entry("analytics", "Аналитика", "Выручка, часы пик и топ товаров", Icons.Insights, Theme.AccentIndigo, Theme.AccentIndigoSoft);
+            Entry("staff", "Сотрудники", "Команда и зарплаты", Icons.Group, Theme.AccentSky, Theme.AccentSkySoft);
 
             var source = SourceAppFor(business.Type);
             var link = business.IxrotoLink ?? business.PlumberLink;
@@ -212,17 +211,17 @@ public sealed class BusinessesPage : HubSectionPage
                 && string.Equals(link.Status, "Active", StringComparison.OrdinalIgnoreCase)))
             {
                 Entry("link", link is null ? $"Подключить {source}" : $"Переподключить {source}",
-                    "Аналитика появится в хабе", "\ue157", Theme.AccentTeal, Theme.AccentTealSoft);
+                    "Аналитика появится в хабе", Icons.Link, Theme.AccentTeal, Theme.AccentTealSoft);
             }
 
             // Unlink needs both a link and a source app; a link on a type with no source app gets
             // no unlink entry, which keeps source non-null in UnlinkAsync.
             if (link is not null && source is not null)
             {
-                Entry("unlink", $"Отключить {source}", "Хаб перестанет получать данные", "\ue5cd", Theme.AccentAmber, Theme.AccentAmberSoft);
+                Entry("unlink", $"Отключить {source}", "Хаб перестанет получать данные", Icons.Close, Theme.AccentAmber, Theme.AccentAmberSoft);
             }
 
-            Entry("archive", "Архивировать", "Скрыть бизнес из хаба", "\ue872", Theme.AccentRose, Theme.AccentRoseSoft);
+            Entry("archive", "Архивировать", "Скрыть бизнес из хаба", Icons.Delete, Theme.AccentRose, Theme.AccentRoseSoft);
 
             // The sheet resolves with the action code of the tapped row; any other result, such as
             // a dismissed sheet, matches no case and does nothing.
@@ -330,7 +329,7 @@ public sealed class BusinessStaffPage : HubSectionPage
 
     protected override async Task LoadAsync(bool useCacheFirst)
     {
-        BeginRestyledSection("Сотрудники и зарплаты");
+        BeginSection("Сотрудники и зарплаты");
         // The cache key includes the business id so staff of one business never renders under
         // another.
         await LoadEndpointWithSkeletonAsync<StaffResponse>($"/api/hub/businesses/{businessId}/staff", $"hub_staff_{businessId}", Render, useCacheFirst, 4);
@@ -338,15 +337,15 @@ public sealed class BusinessStaffPage : HubSectionPage
 
     private void Render(StaffResponse data)
     {
-        BeginRestyledSection("Сотрудники и зарплаты");
+        BeginSection("Сотрудники и зарплаты");
 
         var metrics = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
             ColumnSpacing = 10,
         };
-        metrics.Add(new MetricTile("Активных", data.TotalActive.ToString(), glyph: "\ue7ef", accentStrong: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
-        metrics.Add(new MetricTile("Фонд оплаты", Formats.MoneyText(data.TotalMonthlyPayroll), glyph: "\uef63", accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 1, 0);
+        metrics.Add(new MetricTile("Активных", data.TotalActive.ToString(), glyph: Icons.Group, accentStrong: Theme.AccentIndigo, accentSoft: Theme.AccentIndigoSoft), 0, 0);
+        metrics.Add(new MetricTile("Фонд оплаты", Formats.MoneyText(data.TotalMonthlyPayroll), glyph: Icons.Payments, accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft), 1, 0);
         body.Children.Add(metrics);
 
         // Keep only this business's members; a single-business response is taken whole even when
@@ -365,7 +364,7 @@ public sealed class BusinessStaffPage : HubSectionPage
         if (members.Count == 0)
         {
             body.Children.Add(new EmptyStateView(
-                "\ue7ef",
+                Icons.Group,
                 "Пока нет сотрудников. Подключите IXROTO — команда появится автоматически.",
                 accentStrong: Theme.AccentSky,
                 accentSoft: Theme.AccentSkySoft));
@@ -375,7 +374,7 @@ public sealed class BusinessStaffPage : HubSectionPage
         body.Children.Add(UI.Section(
             "Команда",
             members.OrderByDescending(m => m.IsActive).ThenBy(m => m.Name).Select(MemberRow),
-            ("\ue7ef", Theme.AccentIndigo, Theme.AccentIndigoSoft)));
+            (Icons.Group, Theme.AccentIndigo, Theme.AccentIndigoSoft)));
     }
 
     private static View MemberRow(StaffMemberDto member)

@@ -27,8 +27,8 @@ public sealed class LinkIxrotoPage : ContentPage
         statusLabel = UI.Muted("");
         // Toggles password visibility. The glyph swaps so the icon always matches the current
         // IsPassword state.
-        var eye = UI.IconButton("\uE8F4", Theme.TextPlaceholder, Colors.Transparent, 40, 22);
-        eye.Clicked += (_, _) => { password.IsPassword = !password.IsPassword; eye.Text = password.IsPassword ? "\uE8F4" : "\uE8F5"; };
+        var eye = UI.IconButton(Icons.Visibility, Theme.TextPlaceholder, Colors.Transparent, 40, 22);
+        eye.Clicked += (_, _) => { password.IsPassword = !password.IsPassword; eye.Text = password.IsPassword ? Icons.Visibility : Icons.VisibilityOff; };
         var progress = new ActivityIndicator { Color = Theme.Primary, IsVisible = false, IsRunning = false };
         var connect = UI.PrimaryButton("Подключить");
         connect.Clicked += async (_, _) =>
@@ -91,7 +91,7 @@ public sealed class LinkIxrotoPage : ContentPage
         };
 
         var rule = new VerticalStackLayout { Spacing = 10 };
-        rule.Children.Add(new IconChip("\uE897", Theme.AccentTeal, Theme.AccentTealSoft, 48, 24)
+        rule.Children.Add(new IconChip(Icons.Lock, Theme.AccentTeal, Theme.AccentTealSoft, 48, 24)
         {
             HorizontalOptions = LayoutOptions.Start
         });
@@ -101,8 +101,8 @@ public sealed class LinkIxrotoPage : ContentPage
 
         var form = new VerticalStackLayout { Spacing = 12 };
         form.Children.Add(UI.Muted("Данные владельца IXROTO (те же, что для входа в приложение IXROTO)."));
-        form.Children.Add(UI.InputField("\uE158", email));
-        form.Children.Add(UI.InputField("\uE897", password, eye));
+        form.Children.Add(UI.InputField(Icons.Mail, email));
+        form.Children.Add(UI.InputField(Icons.Lock, password, eye));
         form.Children.Add(progress);
         form.Children.Add(connect);
 
@@ -139,11 +139,11 @@ public sealed class LinkIxrotoPage : ContentPage
     {
         // For a non-JSON or empty body this is expected to give no value, so the 403 guard fails
         // and the default branch applies.
-        var request = Formats.TryGetJsonError(body);
+        var error = Formats.TryGetJsonError(body);
         return code switch
         {
             401 => "Неверный логин или пароль IXROTO. Нужны данные владельца.",
-            403 when string.Equals(request, "suspended", StringComparison.OrdinalIgnoreCase) =>
+            403 when string.Equals(error, "suspended", StringComparison.OrdinalIgnoreCase) =>
                 "Аккаунт IXROTO приостановлен — продлите тариф в IXROTO и попробуйте снова.",
             503 => "IXROTO временно недоступен — попробуйте позже.",
             _ => Formats.TryGetJsonMessage(body) ?? $"Не удалось подключить IXROTO. HTTP {code}",
@@ -175,8 +175,8 @@ public sealed class LinkPlumberPage : ContentPage
         var login = UI.Entry("Логин владельца PLUMBER", string.Empty);
         var password = UI.Entry("Пароль PLUMBER", string.Empty, isPassword: true);
         statusLabel = UI.Muted("");
-        var eye = UI.IconButton("\uE8F4", Theme.TextPlaceholder, Colors.Transparent, 40, 22);
-        eye.Clicked += (_, _) => { password.IsPassword = !password.IsPassword; eye.Text = password.IsPassword ? "\uE8F4" : "\uE8F5"; };
+        var eye = UI.IconButton(Icons.Visibility, Theme.TextPlaceholder, Colors.Transparent, 40, 22);
+        eye.Clicked += (_, _) => { password.IsPassword = !password.IsPassword; eye.Text = password.IsPassword ? Icons.Visibility : Icons.VisibilityOff; };
         var progress = new ActivityIndicator { Color = Theme.Primary, IsVisible = false, IsRunning = false };
         var connect = UI.PrimaryButton("Подключить");
         connect.Clicked += async (_, _) =>
@@ -231,7 +231,7 @@ public sealed class LinkPlumberPage : ContentPage
         };
 
         var rule = new VerticalStackLayout { Spacing = 10 };
-        rule.Children.Add(new IconChip("\uE897", Theme.AccentSky, Theme.AccentSkySoft, 48, 24)
+        rule.Children.Add(new IconChip(Icons.Lock, Theme.AccentSky, Theme.AccentSkySoft, 48, 24)
         {
             HorizontalOptions = LayoutOptions.Start
         });
@@ -240,8 +240,8 @@ public sealed class LinkPlumberPage : ContentPage
 
         var form = new VerticalStackLayout { Spacing = 12 };
         form.Children.Add(UI.Muted("Данные владельца PLUMBER (те же, что для входа в приложение PLUMBER)."));
-        form.Children.Add(UI.InputField("\uE7FD", login));
-        form.Children.Add(UI.InputField("\uE897", password, eye));
+        form.Children.Add(UI.InputField(Icons.Person, login));
+        form.Children.Add(UI.InputField(Icons.Lock, password, eye));
         form.Children.Add(progress);
         form.Children.Add(connect);
 
@@ -275,11 +275,11 @@ public sealed class LinkPlumberPage : ContentPage
     /// </summary>
     private static string DescribeLinkFailure(int code, string body)
     {
-        var request = Formats.TryGetJsonError(body);
+        var error = Formats.TryGetJsonError(body);
         return code switch
         {
             401 => "Неверный логин или пароль PLUMBER. Нужны данные владельца.",
-            403 when string.Equals(request, "suspended", StringComparison.OrdinalIgnoreCase) =>
+            403 when string.Equals(error, "suspended", StringComparison.OrdinalIgnoreCase) =>
                 "Аккаунт PLUMBER приостановлен — обратитесь в поддержку и попробуйте снова.",
             503 => "PLUMBER временно недоступен — попробуйте позже.",
             _ => Formats.TryGetJsonMessage(body) ?? $"Не удалось подключить PLUMBER. HTTP {code}",

@@ -50,7 +50,7 @@ namespace LorsaBex.Hub.Pages.Home
             headerHost.Children.Add(UI.GradientHeader(
                 $"Здравствуйте{(string.IsNullOrWhiteSpace(name) ? "" : $", {name}")}",
                 subtitle,
-                new IconChip("\uE9F4", Colors.White, Colors.White.WithAlpha(0.18f), 44),  // график тренда
+                new IconChip(Icons.Hub, Colors.White, Colors.White.WithAlpha(0.18f), 44),  // график тренда
                 PeriodChips()));
         }
 
@@ -73,7 +73,7 @@ namespace LorsaBex.Hub.Pages.Home
                 BackgroundColor = selected ? Colors.White : Colors.Transparent,
                 Stroke = selected ? Colors.Transparent : Colors.White.WithAlpha(0.55f),
                 StrokeThickness = selected ? 0 : 1,
-                StrokeShape = new RoundRectangle { CornerRadius = 999 },
+                StrokeShape = new RoundRectangle { CornerRadius = Theme.RadiusFull },
                 Padding = new Thickness(0, 10),
                 Content = new Label
                 {
@@ -118,7 +118,7 @@ namespace LorsaBex.Hub.Pages.Home
             // below is skipped.
             if (data.Businesses.Count == 0)
             {
-                body.Children.Add(new EmptyStateView("\uEA12", "Нет бизнесов. Добавьте первый — и здесь появится вся аналитика.", "Добавить",
+                body.Children.Add(new EmptyStateView(Icons.Storefront, "Нет бизнесов. Добавьте первый — и здесь появится вся аналитика.", "Добавить",
                     () => Shell.Current.GoToAsync("//businesses"),
                     Theme.AccentIndigo,
                     Theme.AccentIndigoSoft));
@@ -133,12 +133,12 @@ namespace LorsaBex.Hub.Pages.Home
         private static View TotalsTiles(PortfolioTotalsDto totals)
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) }, RowDefinitions = new RowDefinitionCollection { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) }, ColumnSpacing = 10, RowSpacing = 10 };
-            grid.Add(new MetricTile("Выручка", Formats.MoneyText(totals.Revenue), Theme.Primary, null, null, "\uEF63", Theme.AccentIndigo, Theme.AccentIndigoSoft), 0, 0);
-            grid.Add(new MetricTile("Чеки", totals.Receipts.ToString(), null, null, null, "\uEF6E", Theme.AccentSky, Theme.AccentSkySoft), 1, 0);
-            grid.Add(new MetricTile("Средний чек", Formats.MoneyText(totals.AvgReceipt), null, null, null, "\uE8CC", Theme.AccentEmerald, Theme.AccentEmeraldSoft), 0, 1);
+            grid.Add(new MetricTile("Выручка", Formats.MoneyText(totals.Revenue), Theme.Primary, null, null, Icons.Payments, Theme.AccentIndigo, Theme.AccentIndigoSoft), 0, 0);
+            grid.Add(new MetricTile("Чеки", totals.Receipts.ToString(), null, null, null, Icons.ReceiptLong, Theme.AccentSky, Theme.AccentSkySoft), 1, 0);
+            grid.Add(new MetricTile("Средний чек", Formats.MoneyText(totals.AvgReceipt), null, null, null, Icons.ShoppingCart, Theme.AccentEmerald, Theme.AccentEmeraldSoft), 0, 1);
             grid.Add(new MetricTile("Бизнесы", totals.ActiveBusinesses.ToString(),
                 null, totals.LinkedBusinesses > 0 ? $"Подключено: {totals.LinkedBusinesses}" : null, null,
-                "\uEA12", Theme.AccentViolet, Theme.AccentVioletSoft), 1, 1);
+                Icons.Storefront, Theme.AccentViolet, Theme.AccentVioletSoft), 1, 1);
             return grid;
         }
 
@@ -165,7 +165,7 @@ namespace LorsaBex.Hub.Pages.Home
                 col.Children.Add(new ProgressBar { Progress = (double)day / required, ProgressColor = Theme.AccentAmber });
             }
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 12 };
-            grid.Add(new IconChip("\uE8B5", Theme.AccentAmber, Colors.White, 40, iconSize: 20), 0, 0);
+            grid.Add(new IconChip(Icons.Schedule, Theme.AccentAmber, Colors.White, 40, iconSize: 20), 0, 0);
             grid.Add(col, 1, 0);
             return new Border
             {

@@ -40,20 +40,20 @@ public sealed class MorePage : ContentPage
         ListRow settingsRow = new(
             "Настройки",
             "Обновления, язык и пароль",
-            leading: new IconChip("\uE8B8", Theme.AccentSky, Theme.AccentSkySoft, 44),
+            leading: new IconChip(Icons.Settings, Theme.AccentSky, Theme.AccentSkySoft, 44),
             onTap: () => Shell.Current.GoToAsync("settings"));
 
         ListRow updatesRow = new(
             "Обновления",
             "Версия приложения и установка",
             trailingView: updatesBadgeHost,
-            leading: new IconChip("\uE5D5", Theme.AccentEmerald, Theme.AccentEmeraldSoft, 44),
+            leading: new IconChip(Icons.Refresh, Theme.AccentEmerald, Theme.AccentEmeraldSoft, 44),
             onTap: () => Shell.Current.GoToAsync("settings"));
 
         ListRow logoutRow = new(
             "Выйти",
             "Выход из аккаунта на этом устройстве",
-            leading: new IconChip("\uE9BA", Theme.AccentRose, Theme.AccentRoseSoft, 44),
+            leading: new IconChip(Icons.Logout, Theme.AccentRose, Theme.AccentRoseSoft, 44),
             onTap: () => LogoutAsync());
 
         VerticalStackLayout list = new() { Spacing = 4, Children = { settingsRow, updatesRow } };
@@ -158,7 +158,7 @@ public sealed class MorePage : ContentPage
             : "Скачивается в фоне. Подробности — в настройках.";
 
         Button closeBtn = UI.IconButton(
-            "\uE5CD",
+            Icons.Close,
             Color.FromArgb("#B45309"),
             Colors.Transparent,
             36,
@@ -175,7 +175,7 @@ public sealed class MorePage : ContentPage
         content.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         content.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         content.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
-        content.Add(new IconChip("\uE5D5", Theme.AccentAmber, Colors.White, 40, 20), 0, 0);
+        content.Add(new IconChip(Icons.Refresh, Theme.AccentAmber, Colors.White, 40, 20), 0, 0);
         content.Add(new VerticalStackLayout
         {
             Spacing = 2,

@@ -74,7 +74,7 @@ public sealed class SettingsPage : ContentPage
             Spacing = 10,
             Children =
             {
-                UI.TitleWithIcon("\uE5D5", Theme.AccentEmerald, Theme.AccentEmeraldSoft, "Обновления"),
+                UI.TitleWithIcon(Icons.Refresh, Theme.AccentEmerald, Theme.AccentEmeraldSoft, "Обновления"),
                 UI.Muted("Текущая версия: " + AppInfo.Current.VersionString),
                 updateArea
             }
@@ -228,11 +228,11 @@ public sealed class SettingsPage : ContentPage
 
     private static View LanguageCard() => UI.Card(new ListRow(
         "Язык: Русский", "Другие языки появятся позже", null, null, null, null,
-        false, null, new IconChip("\uE894", Theme.AccentIndigo, Theme.AccentIndigoSoft)));
+        false, null, new IconChip(Icons.Language, Theme.AccentIndigo, Theme.AccentIndigoSoft)));
 
     private View SecurityCard() => UI.Card(new ListRow(
         "Сменить пароль", "Пароль аккаунта LORSABEX", null, null, null, null,
-        true, () => _ = ChangePasswordAsync(), new IconChip("\uE897", Theme.AccentRose, Theme.AccentRoseSoft)));
+        true, () => _ = ChangePasswordAsync(), new IconChip(Icons.Lock, Theme.AccentRose, Theme.AccentRoseSoft)));
 
     private async Task ChangePasswordAsync()
     {
@@ -334,7 +334,7 @@ public sealed class SettingsPage : ContentPage
         Spacing = 6,
         Children =
         {
-            UI.TitleWithIcon("\uE873", Theme.AccentAmber, Theme.AccentAmberSoft, "О приложении"),
+            UI.TitleWithIcon(Icons.Description, Theme.AccentAmber, Theme.AccentAmberSoft, "О приложении"),
             UI.Muted("Версия: " + AppInfo.Current.VersionString),
             UI.Muted("Сервер: " + session.ApiUrl),
             UI.Muted("LORSABEX — бесплатный хаб для всех ваших бизнесов.")
