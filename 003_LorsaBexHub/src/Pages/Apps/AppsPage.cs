@@ -96,12 +96,12 @@ public sealed class AppsPage : HubSectionPage
         stack.Children.Add(grid);
         stack.Children.Add(UI.Muted(item.DescriptionRu));
 
-        var sub2 = item.Subscription;
-        if (sub2 is not null && !string.IsNullOrWhiteSpace(sub2.BusinessName))
+        var subscription = item.Subscription;
+        if (subscription is not null && !string.IsNullOrWhiteSpace(subscription.BusinessName))
         {
-            var line = "Подключено: " + sub2.BusinessName;
+            var line = "Подключено: " + subscription.BusinessName;
             // The period end is shown in local time, day first, e.g. "· до 05.03.2025".
-            if (sub2.CurrentPeriodEndsAtUtc is { } end)
+            if (subscription.CurrentPeriodEndsAtUtc is { } end)
                 line += $" · до {end.ToLocalTime():dd.MM.yyyy}";
             stack.Children.Add(UI.Muted(line));
         }
