@@ -1,5 +1,5 @@
 // Stand-in for the hub's v2 server (the API behind MELVIVIK_HUB_API_URL that the desktop program
-// 001 and the phone app 003 call) and for IXROTO's release service (IXROTO_API_URL,
+// and the phone app call) and for IXROTO's release service (IXROTO_API_URL,
 // /api/launcher/releases/latest). It serves every call the two clients make, in the JSON shapes
 // their records read, and computes each answer from its in-memory state and the data files in
 // Data/ (or --data <dir>). Not the real server: accounts, tokens and businesses live only while it
